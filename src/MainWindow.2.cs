@@ -146,9 +146,9 @@ namespace SchoolBellSystem
                       ev.GetAccentColor());
 
             // Check if it is a Custom Action
-            if (ev.ActionType != null && (ev.ActionType.StartsWith("Custom_") || (_config.CustomActions != null && _config.CustomActions.Any(c => c.ActionId == ev.ActionType))))
+            if (ev.ActionType != null && (ev.ActionType.StartsWith("Custom_") || (_config.CustomActions != null && _config.CustomActions.Any(c => c.Id == ev.ActionType))))
             {
-                CustomAction? ca = _config.CustomActions?.FirstOrDefault(c => c.ActionId == ev.ActionType);
+                CustomAction? ca = _config.CustomActions?.FirstOrDefault(c => c.Id == ev.ActionType);
                 if (ca != null)
                 {
                     SimulateCustomAction(ca, ev, advanceToNext);
@@ -537,46 +537,6 @@ namespace SchoolBellSystem
                 }
                 
                 UpdateSectorStatus();
-            });
-        }
-
-        private void PlaySharedAudioWithRepeat(string filePath)
-        {
-            // A null, empty or missing path plays nothing, which also ends a loop-all chain at
-            // that track.
-            if (string.IsNullOrEmpty(filePath) || !System.IO.File.Exists(filePath)) return;
-            _audioManager.PlayCustomTrack(filePath, "Phone Broadcast", () =>
-            {
-                // This is checked when a track ends, not when it starts, so turning off auto-play
-                // or leaving loop_all stops the chain after the current track. The library is
-                // re-read each time, so files added meanwhile join the rotation.
-                if (_mobilePortal != null && _mobilePortal.AutoPlayOnUpload && _mobilePortal.RepeatMode == "loop_all")
-                {
-                    var saved = _mobilePortal.GetSavedMediaFilePaths();
-                    if (saved.Count > 1)
-                    {
-                        string currentFileName = System.IO.Path.GetFileName(filePath);
-                        int currentIdx = -1;
-                        for (int i = 0; i < saved.Count; i++)
-                        {
-                            if (System.IO.Path.GetFileName(saved[i]).Equals(currentFileName, StringComparison.OrdinalIgnoreCase) ||
-                                saved[i].Equals(filePath, StringComparison.OrdinalIgnoreCase))
-                            {
-                                currentIdx = i;
-                                break;
-                            }
-                        }
-                        if (currentIdx >= 0)
-                        {
-                            // Wraps around: with 3 files, the track at index 2 is followed by
-                            // index 0. A single-file library is not repeated, and a track no
-                            // longer found in the library ends the chain.
-                            int nextIdx = (currentIdx + 1) % saved.Count;
-                            PlaySharedAudioWithRepeat(saved[nextIdx]);
-                            return;
-                        }
-                    }
-                }
             });
         }
 
@@ -1002,7 +962,7 @@ namespace SchoolBellSystem
                     // files, index 0 goes to 3.
                     int prevIdx = idx <= 0 ? all.Count - 1 : idx - 1;
                     _activeVideoPlayer = new VideoPlayerWindow(all, prevIdx, _config.MasterVolume, true, _mobilePortal.RepeatMode);
-                    ShowFullscreenVideoPlayer(_activeVideoPlayer, setupWatcher: false);
+                    ShowFullscreenVideoPlayer(_activeVideoPlayer);
                     AddLog($"📂 Playing previous media track: {System.IO.Path.GetFileName(all[prevIdx])}");
                     return;
                 }
@@ -1065,7 +1025,7 @@ namespace SchoolBellSystem
                     // with 4 files, index 3 goes to 0.
                     int nextIdx = idx < 0 || idx >= all.Count - 1 ? 0 : idx + 1;
                     _activeVideoPlayer = new VideoPlayerWindow(all, nextIdx, _config.MasterVolume, true, _mobilePortal.RepeatMode);
-                    ShowFullscreenVideoPlayer(_activeVideoPlayer, setupWatcher: false);
+                    ShowFullscreenVideoPlayer(_activeVideoPlayer);
                     AddLog($"📂 Playing next media track: {System.IO.Path.GetFileName(all[nextIdx])}");
                     return;
                 }
@@ -1078,12 +1038,12 @@ namespace SchoolBellSystem
                         if (_isExternalBrowserPlaybackActive && _youtubeProcess != null && !_youtubeProcess.HasExited)
                             _mobilePortal?.RequestExternalBrowserCommand("seek", 15);
                         else if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded)
-                            _activeVideoPlayer.SeekTo(15);
+                            _activeVideoPlayer.SeekTo(_activeVideoPlayer.GetPlaybackSyncSnapshot().PositionSeconds + 15);
                         return;
                     }
                     
                     if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded)
-                        _activeVideoPlayer.SeekTo(15);
+                        _activeVideoPlayer.SeekTo(_activeVideoPlayer.GetPlaybackSyncSnapshot().PositionSeconds + 15);
                     return;
                 }
 
@@ -1095,12 +1055,12 @@ namespace SchoolBellSystem
                         if (_isExternalBrowserPlaybackActive && _youtubeProcess != null && !_youtubeProcess.HasExited)
                             _mobilePortal?.RequestExternalBrowserCommand("seek", -15);
                         else if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded)
-                            _activeVideoPlayer.SeekTo(-15);
+                            _activeVideoPlayer.SeekTo(_activeVideoPlayer.GetPlaybackSyncSnapshot().PositionSeconds - 15);
                         return;
                     }
                     
                     if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded)
-                        _activeVideoPlayer.SeekTo(-15);
+                        _activeVideoPlayer.SeekTo(_activeVideoPlayer.GetPlaybackSyncSnapshot().PositionSeconds - 15);
                     return;
                 }
 
@@ -1121,15 +1081,15 @@ namespace SchoolBellSystem
                         _mobilePortal.SetRoutingMode(MobilePortalServer.RouteDefaultDesktop);
                         _mobilePortal.SetYouTubeTransient(false, "");
                     }
-                    // The browser is asked to stop first and is killed 500 ms later on a
-                    // thread-pool thread. This gives it time to act on the command without
-                    // blocking the UI thread.
+                    // The browser is asked to stop first and is killed 500 ms later, waited out on
+                    // a thread-pool thread and killed on the UI thread. This gives it time to act
+                    // on the command without blocking the UI thread.
                     if (_isExternalBrowserPlaybackActive || (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive()))
                     {
                         _mobilePortal?.RequestExternalBrowserCommand("stop");
                         _ = Task.Run(async () => {
                             await Task.Delay(500);
-                            KillYouTubeProcess(immediate: true);
+                            Dispatcher.Invoke(() => KillYouTubeProcess());
                         });
                     }
                     _audioManager.StopAll();
@@ -1145,6 +1105,14 @@ namespace SchoolBellSystem
                         SyncMainPcPresentationDisplay(null);
                     }
                     catch { }
+                    return;
+                }
+
+                // The phone's bell, emergency, holiday, mode and transport buttons are
+                // OnMobileCommand's names; they need no loaded media.
+                if (Array.IndexOf(MobileCommandNames, action) >= 0)
+                {
+                    OnMobileCommand(action);
                     return;
                 }
 
@@ -1166,10 +1134,10 @@ namespace SchoolBellSystem
                     switch (action)
                     {
                         case "play":
-                            _audioManager.SetPaused(false);
+                            _audioManager.ResumeAll();
                             break;
                         case "pause":
-                            _audioManager.SetPaused(true);
+                            _audioManager.PauseAll();
                             break;
                         case "mute":
                             _audioManager.SetMute(true);
@@ -1200,6 +1168,13 @@ namespace SchoolBellSystem
                 UpdateSectorStatus();
             });
         }
+
+        private static readonly string[] MobileCommandNames =
+        {
+            "bell_single", "bell_double", "stop", "pause", "resume", "replay", "next_track", "prev_track",
+            "clear_storage", "mode_standard", "mode_preschool", "fix_screen", "holiday_toggle", "holiday_on",
+            "holiday_off", "emergency_start", "emergency_stop", "unmute_audio", "cancel_shutdown"
+        };
 
         private static string EscapeSimpleJson(string? s)
         {

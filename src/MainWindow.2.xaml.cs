@@ -1006,7 +1006,7 @@ namespace SchoolBellSystem
                     // 6. Clean playback caches (strictly skipped if online broadcast is active)
                     if (cleanRamNow)
                     {
-                        totalFilesCleared += SchoolBellSystem.SystemMaintenanceManager.FlushVideoPlaybackCacheSafeguarded(_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded);
+                        totalFilesCleared += SchoolBellSystem.SystemMaintenanceManager.FlushVideoPlaybackCacheSafeguarded(windowsKioskPlayerActive);
                         SchoolBellSystem.SystemMaintenanceManager.FlushBrowserPlaybackCaches(_youtubeProcess);
 
                         // 7. Flush browser process RAM
@@ -1022,7 +1022,7 @@ namespace SchoolBellSystem
 
                     AddLog(statsMsg);
                     System.Threading.Thread.Sleep(4000);
-                    RefreshAudioHealthCheck();
+                    Dispatcher.BeginInvoke(new Action(() => RefreshAudioHealthCheck(false)));
                 }
                 catch (Exception ex)
                 {

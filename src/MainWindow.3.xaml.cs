@@ -330,41 +330,16 @@ namespace SchoolBellSystem
 
             _liveMicPlayer.SetSpeechSensitivity(sensitivity);
 
-            // When a chime is requested, this method does not start streaming.
+            // With a chime, BeginLivePaMic starts streaming after the bell.
             if (!withChime)
             {
                 // Direct live speech: start continuous PCM streaming imm.
                 _liveMicPlayer.Start(sampleRate, smoothMode, _config != null ? _config.MasterVolume : 0.95);
             }
 
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                try
-                {
-                    if (bgMode == "pause")
-                    {
-                        // Pause existing background media safely
-                        if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded && _activeVideoPlayer.IsMediaPlaying)
-                        {
-                            _activeVideoPlayer.PauseMedia();
-                            // These flags tell OnLiveMicStopped which sources to resume.
-                            _liveMicPausedVideo = true;
-                        }
-                        if (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive())
-                        {
-                            _mobilePortal.QueueYouTubeCommand("pause");
-                            _liveMicPausedYouTube = true;
-                        }
-                        if (_audioManager != null && _audioManager.IsPlaylistLooping)
-                        {
-                            _audioManager.PauseAll();
-                            _liveMicPausedAudio = true;
-                        }
-                    }
-                    // else if keep or duck, do nothing! Media plays normally.
-                }
-                catch { }
-            }));
+            // Pauses or ducks background media, shows the on-air status and, with a chime, rings
+            // the bell before starting the player.
+            BeginLivePaMic(sampleRate, smoothMode, bgMode, withChime);
         }
 
         private void OnLiveMicPcmReceived(byte[] pcmBytes)

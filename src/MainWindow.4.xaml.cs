@@ -87,68 +87,6 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
-        /// Handles a media file pushed from the phone. Video replaces any current player window;
-        /// audio goes through the shared-file repeat path.
-        /// </summary>
-        private void OnMobileMediaReceived(string filePath, bool isVideo)
-        {
-            Dispatcher.Invoke(() =>
-            {
-                if (isVideo)
-                {
-                    AddLog($"🎥 Received video from phone: {Path.GetFileName(filePath)}");
-                    try
-                    {
-                        _audioManager.StopAll();
-                        KillYouTubeProcess();
-                        // The field is cleared before Close, so anything reached during the close
-                        // no longer finds this window as the active player. Close errors are
-                        // ignored so that the new player still opens.
-                        if (_activeVideoPlayer != null) { var oldPlayer = _activeVideoPlayer; _activeVideoPlayer = null; try { oldPlayer.Close(); } catch { } }
-
-                        string repeatMode = _mobilePortal != null ? _mobilePortal.RepeatMode : "once";
-                        // In loop_all the player gets the whole saved list, starting at the
-                        // received file, so playback can move through every saved item.
-                        if (repeatMode == "loop_all" && _mobilePortal != null)
-                        {
-                            var fullPlaylist = _mobilePortal.GetSavedMediaFilePaths();
-                            int idx = fullPlaylist.FindIndex(f => string.Equals(f, filePath, StringComparison.OrdinalIgnoreCase));
-                            // A file missing from the saved list is put first and played from
-                            // index 0. For example, with saved [a, b] and received c, the list
-                            // becomes [c, a, b].
-                            if (idx < 0)
-                            {
-                                fullPlaylist.Insert(0, filePath);
-                                idx = 0;
-                            }
-                            _activeVideoPlayer = new VideoPlayerWindow(fullPlaylist, idx, _config.MasterVolume, true, "loop_all");
-                        }
-                        else
-                        {
-                            // Any mode other than "once" turns the player's repeat flag on, and
-                            // the mode string itself is passed along.
-                            _activeVideoPlayer = new VideoPlayerWindow(filePath, null, _config.MasterVolume, repeatMode != "once", repeatMode);
-                        }
-                        ShowFullscreenVideoPlayer(_activeVideoPlayer);
-                    }
-                    catch (Exception ex) { AddLog($"Error opening video player: {ex.Message}"); }
-                }
-                else
-                {
-                    // Video and YouTube are stopped before the shared audio starts, so only one
-                    // source plays at a time.
-                    AddLog($"🎵 Received audio broadcast from phone: {Path.GetFileName(filePath)}");
-                    // Stop video first if running
-                    if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded) { try { _activeVideoPlayer.StopMedia(); } catch { } }
-                    KillYouTubeProcess();
-
-                    // STRICT SHARED MODE: Use centralized shared file playback
-                    PlaySharedAudioWithRepeat(filePath);
-                }
-            });
-        }
-
-        /// <summary>
         /// Plays a shared audio file. When it finishes, the current repeat mode decides what comes
         /// next: the same file, the next saved item, or nothing.
         /// </summary>

@@ -212,28 +212,5 @@ namespace SchoolBellSystem
                 AddLog($"Error launching YouTube: {ex.Message}");
             }
         }
-
-        /// <summary>
-        /// Deletes a shared file 3000 ms after it is called, not right away. A failed delete, such
-        /// as a file still in use, is ignored and the file stays.
-        /// </summary>
-        private void DeleteSharedFile(string filePath)
-        {
-            try
-            {
-                DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(3000) };
-                timer.Tick += (s, eArgs) =>
-                {
-                    timer.Stop();
-                    try
-                    {
-                        if (File.Exists(filePath)) File.Delete(filePath);
-                    }
-                    catch { }
-                };
-                timer.Start();
-            }
-            catch { }
-        }
     }
 }

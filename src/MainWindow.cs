@@ -254,7 +254,7 @@ namespace SchoolBellSystem
             _mobilePortal = new MobilePortalServer(serverPort);
             _mobilePortal.PreferredIpAddress = _config.PreferredIpAddress;
             _mobilePortal.MediaReceived += OnMobileMediaReceived;
-            _mobilePortal.MicAnnouncementReceived += OnMobileMicAnnouncement;
+            _mobilePortal.MicAnnouncementReceived += OnMobileVoiceBroadcast;
             _mobilePortal.YouTubeReceived += OnMobileYouTubeReceived;
             _mobilePortal.ActionReceived += OnMobileActionReceived;
             _mobilePortal.VolumeChanged += OnMobileVolumeChanged;
@@ -395,7 +395,7 @@ namespace SchoolBellSystem
                 // The clean time is recorded before the cleanup runs, so it reflects this startup
                 // clean even if the cleanup takes a while.
                 _lastAutoCleanTime = DateTime.Now;
-                TriggerManualSystemCleanup(silent: true);
+                TriggerManualSystemCleanup(isBackgroundAuto: true);
             }
             try { File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "startup.log"), "[TRACE] MainWindow constructor end\n"); } catch { }
         }

@@ -217,7 +217,7 @@ namespace SchoolBellSystem
                 ev.Enabled = chk.IsChecked == true;
                 _config.Save();
                 RefreshScheduleUI();
-                AddLog($"🔔 Event {(ev.Enabled ? "Enabled" : "Disabled")}: {ev.GetTimeDisplay()} - {ev.Title}");
+                AddLog($"🔔 Event {(ev.Enabled ? "Enabled" : "Disabled")}: {ev.GetFormattedTime()} - {ev.Title}");
             };
 
             // Move Up Button
@@ -247,7 +247,7 @@ namespace SchoolBellSystem
                     SortScheduleEvents();    // Re-sorts by time
                     _config.Save();
                     RefreshScheduleUI();
-                    AddLog($"⬆ Moved event to higher priority: {ev.Title} at {ev.GetTimeDisplay()}");
+                    AddLog($"⬆ Moved event to higher priority: {ev.Title} at {ev.GetFormattedTime()}");
                 }
             };
 
@@ -276,7 +276,7 @@ namespace SchoolBellSystem
                     SortScheduleEvents();    // Re-sorts by time
                     _config.Save();
                     RefreshScheduleUI();
-                    AddLog($"⬇ Moved event to lower priority: {ev.Title} at {ev.GetTimeDisplay()}");
+                    AddLog($"⬇ Moved event to lower priority: {ev.Title} at {ev.GetFormattedTime()}");
                 }
             };
 
@@ -298,12 +298,12 @@ namespace SchoolBellSystem
                 EditEventDialog dialog = new EditEventDialog(ev, _config) { Owner = this };
                 if (dialog.ShowDialog() == true)
                 {
-                    // Recompute ID since time might have changed
-                    ev.Id = ScheduleEvent.CreateId(ev.Hour24, ev.Minute, (EventActionType)ev.ActionCode, ev.CustomActionId);
+                    // A fresh ID, so a time moved later today is not taken as already run
+                    ev.Id = Guid.NewGuid().ToString("N");
                     SortScheduleEvents();
                     _config.Save();
                     RefreshScheduleUI();
-                    AddLog($"✏ Event Updated: {ev.GetTimeDisplay()} - {ev.Title}");
+                    AddLog($"✏ Event Updated: {ev.GetFormattedTime()} - {ev.Title}");
                 }
             };
 
@@ -322,7 +322,7 @@ namespace SchoolBellSystem
             };
             delBtn.Click += (s, e) =>
             {
-                var result = MessageBox.Show($"Are you sure you want to delete '{ev.Title}' at {ev.GetTimeDisplay()}?\nThis change takes effect immediately.",
+                var result = MessageBox.Show($"Are you sure you want to delete '{ev.Title}' at {ev.GetFormattedTime()}?\nThis change takes effect immediately.",
                                              "Confirm Delete", 
                                              MessageBoxButton.YesNo, 
                                              MessageBoxImage.Question);
@@ -333,7 +333,7 @@ namespace SchoolBellSystem
                     _config.Events.Remove(ev);
                     _config.Save();
                     RefreshScheduleUI();
-                    AddLog($"🗑 Deleted event: {ev.GetTimeDisplay()} - {ev.Title}");
+                    AddLog($"🗑 Deleted event: {ev.GetFormattedTime()} - {ev.Title}");
                 }
             };
 
@@ -401,10 +401,10 @@ namespace SchoolBellSystem
                 // from ever throwing into the caller.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (_txtActivityLog != null)
+                    if (_logListBox != null)
                     {
                         // The newest entry is prepended, so the log reads newest first.
-                        _txtActivityLog.Text = $"[{DateTime.Now:HH:mm:ss}] {msg}\n{_txtActivityLog.Text}";
+                        _logListBox.Items.Insert(0, $"[{DateTime.Now:HH:mm:ss}] {msg}");
                     }
                 }));
             }
@@ -836,8 +836,8 @@ namespace SchoolBellSystem
             bool hasLaterScheduled = _config.Events != null && _config.Events.Any(ev =>
             {
                 if (!ev.Enabled) return false;
-                if (!ev.AppliesToToday()) return false;
-                return ev.GetTodayTargetDateTime() > now;
+                if (!ev.IsDayActive(now.DayOfWeek)) return false;
+                return now.Date.Add(ev.GetTimeSpan()) > now;
             });
 
             if (!hasLaterScheduled)
