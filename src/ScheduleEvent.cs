@@ -217,6 +217,8 @@ namespace SchoolBellSystem
         public string BellSequence { get; set; } // e.g. "None" (No bell), "DoubleBellBefore" (2 bells before), "DoubleBellAfter" (2 bells after), "DoubleBeforeAndAfter" (2 bells before & after)
         public double DelaySeconds { get; set; } // Delay between bell and audio (e.g. 3.0 seconds)
         public string Icon { get; set; } // Emoji symbol
+        public int ActionRepeatCount { get; set; } // Number of plays of the audio; 0 plays it once
+        public double Volume { get; set; } // Fraction of the master volume (1.0 = master)
 
         public CustomAction()
         {
@@ -227,6 +229,7 @@ namespace SchoolBellSystem
             BellSequence = "DoubleBellBefore";
             DelaySeconds = 3.0;
             Icon = "🎵";
+            Volume = 1.0;
         }
 
         public string GetBellSequenceDisplayName()
