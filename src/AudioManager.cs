@@ -22,6 +22,12 @@ namespace SchoolBellSystem
         public event Action<string> TrackChanged;
         public event Action<string> LogMessage;
 
+        /// <summary>
+        /// Raised when a track on _mediaPlayer plays to its end (not on Stop/StopAll or while the
+        /// siren loops).
+        /// </summary>
+        public event EventHandler MediaEnded;
+
         private readonly MediaPlayer _bellPlayer = new MediaPlayer();
         private readonly MediaPlayer _mediaPlayer = new MediaPlayer();
 
@@ -94,6 +100,11 @@ namespace SchoolBellSystem
         // ==========================================
 
         public string BellToneFilePath { get; set; }
+
+        /// <summary>
+        /// The Audio folder under the base directory, the root of every folder resolved below.
+        /// </summary>
+        public string BasePath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audio"); } }
 
         /// <summary>
         /// Reload the bell tone. Call after BellToneFilePath changes.
@@ -581,6 +592,16 @@ namespace SchoolBellSystem
             PlaySpecialTrack(path, title, onComplete, postDelaySeconds);
         }
 
+        /// <summary>
+        /// Plays a custom action's audio with no wait after it. volume is a fraction of the master
+        /// volume; the next track or StopAll puts _volume back on the player.
+        /// </summary>
+        public void PlayCustomAudio(string path, double volume, Action onComplete)
+        {
+            PlayCustomTrack(path, Path.GetFileName(path), onComplete, 0);
+            _mediaPlayer.Volume = _volume * Math.Max(0, Math.Min(1.0, volume));
+        }
+
         // =================================================
         // 4. Continuous Emergency Siren (LOOPED)
         // =================================================
@@ -664,14 +685,13 @@ namespace SchoolBellSystem
                     catch { }
                 }
 
-                if (_onMediaEndedCallback != null)
-                {
-                    // The slot is cleared before the call because the callback may start the next
-                    // track and store a new callback in this same slot.
-                    var cb = _onMediaEndedCallback;
-                    _onMediaEndedCallback = null;
-                    cb();
-                }
+                // The slot is cleared before MediaEnded and the call because either may start the
+                // next track and store a new callback in this same slot, which must not run for
+                // this track.
+                var cb = _onMediaEndedCallback;
+                _onMediaEndedCallback = null;
+                if (MediaEnded != null) MediaEnded(this, EventArgs.Empty);
+                if (cb != null) cb();
             }
         }
 
@@ -719,6 +739,27 @@ namespace SchoolBellSystem
                 Log("Audio replayed remotely.");
             }
             catch { }
+        }
+
+        public void SetMute(bool muted)
+        {
+            try { _mediaPlayer.IsMuted = muted; } catch { }
+        }
+
+        /// <summary>
+        /// Position of the current track in seconds; 0 when nothing is open.
+        /// </summary>
+        public double GetCurrentPosition()
+        {
+            try { return _mediaPlayer.Position.TotalSeconds; } catch { return 0; }
+        }
+
+        /// <summary>
+        /// Moves the current track to an absolute position; below 0 means the start.
+        /// </summary>
+        public void Seek(double seconds)
+        {
+            try { _mediaPlayer.Position = TimeSpan.FromSeconds(Math.Max(0, seconds)); } catch { }
         }
 
         public void StopAll()
