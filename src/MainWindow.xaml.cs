@@ -295,7 +295,7 @@ namespace SchoolBellSystem
             };
             editBtn.Click += (s, e) =>
             {
-                EditEventDialog dialog = new EditEventDialog(ev, _config) { Owner = this };
+                EventEditorDialog dialog = new EventEditorDialog(ev, _config) { Owner = this };
                 if (dialog.ShowDialog() == true)
                 {
                     // Recompute ID since time might have changed
