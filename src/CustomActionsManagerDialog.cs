@@ -28,6 +28,7 @@ namespace SchoolBellSystem
         private TextBox _txtRepeat;
         private TextBox _txtVolume;
         private TextBlock _txtNotification;
+        private bool _previewStarted;
 
         /// <summary>
         /// The keys of CustomAction.GetBellSequenceDisplayName, shown by their display names.
@@ -47,8 +48,8 @@ namespace SchoolBellSystem
             Foreground = Brushes.White;
             ResizeMode = ResizeMode.NoResize;
 
-            // A preview must not keep playing after the window is gone.
-            this.Closing += (s, e) => { try { _audioManager.StopAll(); } catch { } };
+            // A preview started here must not keep playing after the window is gone.
+            this.Closing += (s, e) => { if (_previewStarted) _audioManager.StopAll(); };
 
             BuildUI();
         }
@@ -308,8 +309,8 @@ namespace SchoolBellSystem
                 ShowNotification("Audio file not found: " + path, false);
                 return;
             }
-            _audioManager.StopAll();
             _audioManager.PlayCustomTrack(found, "Preview: " + _txtName.Text);
+            _previewStarted = true;
             ShowNotification("▶ Previewing: " + Path.GetFileName(found), true);
         }
 
