@@ -44,7 +44,7 @@ namespace SchoolBellSystem
             }
             // The clone is taken inside the lock, so the call here works on a copy and runs
             // without holding _standbyLock.
-            if (ro != null) ro(snap);
+            if (StandbyConfigChanged != null) StandbyConfigChanged(snap);
         }
 
         private void LoadStandbyConfig()
@@ -60,8 +60,8 @@ namespace SchoolBellSystem
                         string mode = ParseJsonField(json, "mode");
                         string activeFile = ParseJsonField(json, "activeFile");
                         string fit = ParseJsonField(json, "fit");
-                        string title = ParseJsonField(json, "overlayTitle");
-                        string sub = ParseJsonField(json, "overlaySubtitle");
+                        string title = ExtractJsonStringFieldEscaped(json, "overlayTitle");
+                        string sub = ExtractJsonStringFieldEscaped(json, "overlaySubtitle");
                         string slideSecStr = ParseJsonField(json, "slideSecondsStr");
                         string showMainPcStr = ParseJsonField(json, "showOnMainPcStr");
 
@@ -257,10 +257,10 @@ namespace SchoolBellSystem
                 snap = _presState.Clone();
             }
 
-            if (snap != null && rp != null)
+            if (snap != null && PresentationStateChanged != null)
             {
                 // Exceptions are swallowed so a failing call cannot escape the timer callback.
-                try { rp(snap); } catch { }
+                try { PresentationStateChanged(snap); } catch { }
             }
         }
 
@@ -518,7 +518,7 @@ namespace SchoolBellSystem
 
             string meta = Path.Combine(dir, "deck.json");
             // Defaults apply when deck.json is missing or unreadable.
-            var deck = new PresentationDeckInfo { Id = deckId, Name = deckId, Kind = "slides", SlideCount = 1, Slides = new List<string>(), PdfFile = "", CreatedUtcMs = 0L };
+            var deck = new PresentationDeckInfo { Id = deckId, Name = deckId, Kind = "slides", SlideCount = 0, Slides = new List<string>(), PdfFile = "", CreatedUtcMs = 0L };
 
             if (File.Exists(meta))
             {
@@ -759,8 +759,8 @@ namespace SchoolBellSystem
             }
 
             // The status text and the snapshot are handed out only after _presLock is released.
-            if (!string.IsNullOrEmpty(statusMsg) && rv != null) rv(statusMsg);
-            if (snap != null && rp != null) { try { rp(snap); } catch { } }
+            if (!string.IsNullOrEmpty(statusMsg) && LogMessage != null) LogMessage(statusMsg);
+            if (snap != null && PresentationStateChanged != null) { try { PresentationStateChanged(snap); } catch { } }
             return snap;
         }
     }

@@ -176,7 +176,7 @@ namespace SchoolBellSystem
                         if (File.GetLastWriteTime(file) < cutoff)
                         {
                             File.Delete(file);
-                            rv?.Invoke($"Auto-deleted expired shared media (>24h): {Path.GetFileName(file)}");
+                            LogMessage?.Invoke($"Auto-deleted expired shared media (>24h): {Path.GetFileName(file)}");
                         }
                     }
                     catch { }
@@ -239,11 +239,12 @@ namespace SchoolBellSystem
                 _serverThread.Name = "MobilePortalServerThread";
                 _serverThread.Start();
                 ThreadPool.QueueUserWorkItem(_ => { });
+                StartHttpsListener();
             }
             catch (Exception ex)
             {
                 try { File.AppendAllText(tlog, $"[TRACE MobilePortal] EXCEPTION: {ex}\n"); } catch { }
-                rv?.Invoke($"Failed to start Mobile Web Portal: {ex.Message}");
+                LogMessage?.Invoke($"Failed to start Mobile Web Portal: {ex.Message}");
             }
             try
             {

@@ -145,8 +145,8 @@ namespace SchoolBellSystem
                         _liveMicWatchdogTimer = new Timer(CheckHttpLiveMicWatchdog, assignedSid, 1500, 1500);
                     }
 
-                    if (Log != null) Log(string.Format("🔴 LIVE Wireless PA Mic ON AIR (HTTPS Stream, {0} Hz, {1}, BG={2}, Sens={3}{4})", rate, isSmooth ? "Smooth Wi-Fi" : "Fast Stage", bg, sens, hasChime ? ", with Chime" : ""));
-                    if (OnLiveMicStart != null) OnLiveMicStart(rate, isSmooth, hasChime, bg, sens);
+                    if (LogMessage != null) LogMessage(string.Format("🔴 LIVE Wireless PA Mic ON AIR (HTTPS Stream, {0} Hz, {1}, BG={2}, Sens={3}{4})", rate, isSmooth ? "Smooth Wi-Fi" : "Fast Stage", bg, sens, hasChime ? ", with Chime" : ""));
+                    if (LiveMicStarted != null) LiveMicStarted(rate, isSmooth, hasChime, bg, sens);
 
                     string resp = "{\"ok\":true,\"sid\":" + assignedSid + ",\"rate\":" + rate + "}";
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(resp));
@@ -184,9 +184,9 @@ namespace SchoolBellSystem
                         return;
                     }
 
-                    if (chunkBody.Length >= 2 && OnLiveMicAudioChunk != null)
+                    if (chunkBody.Length >= 2 && LiveMicPcmReceived != null)
                     {
-                        OnLiveMicAudioChunk(chunkBody);
+                        LiveMicPcmReceived(chunkBody);
                     }
 
                     bool ducked = false;
@@ -205,14 +205,14 @@ namespace SchoolBellSystem
                     if (!string.IsNullOrEmpty(mode))
                     {
                         bool smooth = string.Equals(mode, "smooth", StringComparison.OrdinalIgnoreCase);
-                        if (OnLiveMicStreamingModeChanged != null) OnLiveMicStreamingModeChanged(smooth);
+                        if (LiveMicModeChanged != null) LiveMicModeChanged(smooth);
                     }
 
                     string bg = ParseParam(queryStr, "bg");
                     string sens = ParseParam(queryStr, "sens");
-                    if ((!string.IsNullOrEmpty(bg) || !string.IsNullOrEmpty(sens)) && OnLiveMicBgModeChanged != null)
+                    if ((!string.IsNullOrEmpty(bg) || !string.IsNullOrEmpty(sens)) && LiveMicSettingsUpdated != null)
                     {
-                        OnLiveMicBgModeChanged(bg, sens);
+                        LiveMicSettingsUpdated(bg, sens);
                     }
 
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"ok\":true}"));
@@ -237,14 +237,15 @@ namespace SchoolBellSystem
                             _liveMicHttpSessionId = 0;
                             _liveMicOwnerClientId = "";
                             if (_liveMicWatchdogTimer != null) { try { _liveMicWatchdogTimer.Dispose(); } catch { } _liveMicWatchdogTimer = null; }
+                            Interlocked.Increment(ref _liveMicSessionId); // also ends a WebSocket session
                             closed = true;
                         }
                     }
 
                     if (closed)
                     {
-                        if (Log != null) Log("⏹ LIVE Wireless PA Mic OFF AIR.");
-                        if (OnLiveMicStop != null) { try { OnLiveMicStop(); } catch { } }
+                        if (LogMessage != null) LogMessage("⏹ LIVE Wireless PA Mic OFF AIR.");
+                        if (LiveMicStopped != null) { try { LiveMicStopped(); } catch { } }
                     }
 
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"ok\":true}"));
@@ -331,8 +332,8 @@ namespace SchoolBellSystem
                         {
                             _pendingYouTubeCommand = normalized;
                         }
-                        if (Log != null) Log("Action received from phone: " + action);
-                        if (OnAction != null) OnAction(action);
+                        if (LogMessage != null) LogMessage("Action received from phone: " + action);
+                        if (ActionReceived != null) ActionReceived(action);
                     }
                     string actResp = "{\"success\":true,\"action\":\"" + (action ?? "") + "\"}";
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(actResp));
@@ -398,7 +399,7 @@ namespace SchoolBellSystem
                     {
                         bool shouldEnable = (enabledVal.Equals("1") || enabledVal.Equals("true", StringComparison.OrdinalIgnoreCase) || enabledVal.Equals("on", StringComparison.OrdinalIgnoreCase));
                         SetYouTubeCaptions(shouldEnable);
-                        if (Log != null) Log("💬 YouTube Subtitles (CC) turned " + (shouldEnable ? "ON" : "OFF") + " from Web Console.");
+                        if (LogMessage != null) LogMessage("💬 YouTube Subtitles (CC) turned " + (shouldEnable ? "ON" : "OFF") + " from Web Console.");
                     }
                     string capResp = "{\"success\":true,\"captions\":" + (_ytCaptionsEnabled ? "true" : "false") + "}";
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(capResp));
@@ -516,14 +517,14 @@ namespace SchoolBellSystem
                     if (!string.IsNullOrEmpty(nextVid))
                     {
                         SetYouTubePlaybackStarted(nextVid);
-                        if (Log != null) Log((isRestricted ? "⏭ Auto-skipped restricted video -> playing: " : "🔁 Auto-continuing YouTube playback -> ") + nextVid);
+                        if (LogMessage != null) LogMessage((isRestricted ? "⏭ Auto-skipped restricted video -> playing: " : "🔁 Auto-continuing YouTube playback -> ") + nextVid);
                         string skipResp = "{\"success\":true,\"nextVideoId\":\"" + EscapeJson(nextVid) + "\"}";
                         SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(skipResp));
                     }
                     else
                     {
                         ClearYouTubePlaybackState();
-                        if (Log != null) Log(isRestricted ? "⚠️ All queued YouTube videos are embed-restricted. Use Browser mode to play." : "📺 YouTube broadcast ended.");
+                        if (LogMessage != null) LogMessage(isRestricted ? "⚠️ All queued YouTube videos are embed-restricted. Use Browser mode to play." : "📺 YouTube broadcast ended.");
                         SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"success\":true,\"nextVideoId\":\"\"}"));
                     }
                     return;
@@ -547,7 +548,7 @@ namespace SchoolBellSystem
                     if (!string.IsNullOrEmpty(modeVal))
                     {
                         SetRepeatMode(modeVal);
-                        if (OnRepeatModeChanged != null) OnRepeatModeChanged(_repeatMode);
+                        if (RepeatModeChanged != null) RepeatModeChanged(_repeatMode);
                     }
                     string rmResp = "{\"success\":true,\"repeatMode\":\"" + EscapeJson(_repeatMode) + "\"}";
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(rmResp));
@@ -560,7 +561,8 @@ namespace SchoolBellSystem
                     if (savedPaths.Count > 0)
                     {
                         SetRepeatMode("loop_all");
-                        if (OnPlayAllSharedRequested != null) OnPlayAllSharedRequested();
+                        _routingMode = RouteDefaultDesktop;
+                        if (PlayAllSharedRequested != null) PlayAllSharedRequested();
                         string playAllResp = "{\"success\":true,\"count\":" + savedPaths.Count + ",\"repeatMode\":\"loop_all\"}";
                         SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(playAllResp));
                     }
@@ -618,7 +620,7 @@ namespace SchoolBellSystem
                                     foreach (var item in playlistItems) _ytQueue.Add(item);
                                 }
                                 addedCount = playlistItems.Count;
-                                if (Log != null) Log(string.Format("📋 Imported {0} videos from YouTube Playlist ({1}) into Queue{2}.", playlistItems.Count, parsedListId, restrictedCount > 0 ? (" [" + restrictedCount + " embed-restricted will auto-skip]") : ""));
+                                if (LogMessage != null) LogMessage(string.Format("📋 Imported {0} videos from YouTube Playlist ({1}) into Queue{2}.", playlistItems.Count, parsedListId, restrictedCount > 0 ? (" [" + restrictedCount + " embed-restricted will auto-skip]") : ""));
                             }
                             else if (!string.IsNullOrEmpty(parsedVideoId))
                             {
@@ -631,7 +633,7 @@ namespace SchoolBellSystem
                                     _ytQueue.Add(new YouTubeQueueItem { VideoId = parsedVideoId, Url = "https://youtu.be/" + parsedVideoId, Label = finalLabel, EmbedRestricted = vRestricted });
                                 }
                                 addedCount = 1;
-                                if (Log != null) Log("📋 Added YouTube video to Queue: " + finalLabel + (vRestricted ? " [Embed Restricted]" : ""));
+                                if (LogMessage != null) LogMessage("📋 Added YouTube video to Queue: " + finalLabel + (vRestricted ? " [Embed Restricted]" : ""));
                             } else {
                                 addedCount = 0;
                                 importMessage = "Could not import playlist items (it may be private or a dynamic Mix). Tap Play Fullscreen instead.";
@@ -648,7 +650,7 @@ namespace SchoolBellSystem
                                 _ytQueue.Add(new YouTubeQueueItem { VideoId = parsedVideoId, Url = "https://youtu.be/" + parsedVideoId, Label = finalLabel, EmbedRestricted = vRestricted });
                             }
                             addedCount = 1;
-                            if (Log != null) Log("📋 Added YouTube video to Queue: " + finalLabel + (vRestricted ? " [Embed Restricted]" : ""));
+                            if (LogMessage != null) LogMessage("📋 Added YouTube video to Queue: " + finalLabel + (vRestricted ? " [Embed Restricted]" : ""));
                         } else {
                             addedCount = 0;
                             importMessage = "Please paste a valid YouTube video or playlist link.";
@@ -663,6 +665,7 @@ namespace SchoolBellSystem
                                 if (delIdx >= 0 && delIdx < _ytQueue.Count)
                                 {
                                     _ytQueue.RemoveAt(delIdx);
+                                    if (delIdx < _ytQueueIndex) _ytQueueIndex--;
                                     if (_ytQueueIndex >= _ytQueue.Count) _ytQueueIndex = _ytQueue.Count - 1;
                                 }
                             }
@@ -690,9 +693,9 @@ namespace SchoolBellSystem
                                 }
                             }
                         }
-                        if (!string.IsNullOrEmpty(urlToPlay) && OnYouTubeUrlRequested != null)
+                        if (!string.IsNullOrEmpty(urlToPlay) && YouTubeReceived != null)
                         {
-                            OnYouTubeUrlRequested(urlToPlay, false); // Play in Native Fullscreen
+                            YouTubeReceived(urlToPlay, false); // Play in Native Fullscreen
                         }
                     }
                     else if (op == "play_browser")
@@ -709,9 +712,9 @@ namespace SchoolBellSystem
                                 }
                             }
                         }
-                        if (!string.IsNullOrEmpty(urlToPlay) && OnYouTubeUrlRequested != null)
+                        if (!string.IsNullOrEmpty(urlToPlay) && YouTubeReceived != null)
                         {
-                            OnYouTubeUrlRequested(urlToPlay, true); // Play in PC Browser
+                            YouTubeReceived(urlToPlay, true); // Play in PC Browser
                         }
                     }
                     else if (op == "play_all")
@@ -736,11 +739,12 @@ namespace SchoolBellSystem
                         if (!string.IsNullOrEmpty(urlToPlay))
                         {
                             SetRepeatMode("loop_all");
-                            if (OnRepeatModeChanged != null) OnRepeatModeChanged("loop_all");
-                            if (OnYouTubeUrlRequested != null) OnYouTubeUrlRequested(urlToPlay, false); // Native Fullscreen
+                            if (RepeatModeChanged != null) RepeatModeChanged("loop_all");
+                            if (YouTubeReceived != null) YouTubeReceived(urlToPlay, false); // Native Fullscreen
                         }
                     }
 
+                    if (op.StartsWith("play_")) _routingMode = RoutePlayYouTube;
                     string qResponse = BuildYouTubeQueueJson(addedCount, isPlaylistImport, importMessage, restrictedCount);
                     SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(qResponse));
                     return;
@@ -789,7 +793,7 @@ namespace SchoolBellSystem
                             }
                         }
 
-                        if (OnSeekRequested != null) OnSeekRequested(seekPos);
+                        if (SeekRequested != null) SeekRequested(seekPos);
 
                         string seekResp = "{\"success\":true,\"pos\":" + seekPos.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "}";
                         SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(seekResp));
@@ -996,8 +1000,8 @@ namespace SchoolBellSystem
                         replyConfig = _standbyConfig.Clone();
                     }
 
-                    if (Log != null) Log("🎭 Stage / Projector Standby updated -> Mode: " + replyConfig.Mode + (string.IsNullOrEmpty(replyConfig.ActiveFile) ? "" : " (" + replyConfig.ActiveFile + ")"));
-                    if (OnStandbyConfigChanged != null) OnStandbyConfigChanged(replyConfig);
+                    if (LogMessage != null) LogMessage("🎭 Stage / Projector Standby updated -> Mode: " + replyConfig.Mode + (string.IsNullOrEmpty(replyConfig.ActiveFile) ? "" : " (" + replyConfig.ActiveFile + ")"));
+                    if (StandbyConfigChanged != null) StandbyConfigChanged(replyConfig);
 
                     SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(BuildStandbyConfigJson()));
                     return;
@@ -1028,7 +1032,7 @@ namespace SchoolBellSystem
                         if (File.Exists(path) && IsStandbyMediaFile(path))
                         {
                             try { File.Delete(path); } catch { }
-                            if (Log != null) Log("🗑️ Deleted standby backdrop media: " + fileName);
+                            if (LogMessage != null) LogMessage("🗑️ Deleted standby backdrop media: " + fileName);
                         }
 
                         lock (_standbyLock)
@@ -1042,7 +1046,7 @@ namespace SchoolBellSystem
                             SaveStandbyConfigLocked();
                             replyConfig = _standbyConfig.Clone();
                         }
-                        if (OnStandbyConfigChanged != null) OnStandbyConfigChanged(replyConfig);
+                        if (StandbyConfigChanged != null) StandbyConfigChanged(replyConfig);
                     }
 
                     SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(BuildStandbyConfigJson()));
@@ -1101,6 +1105,7 @@ namespace SchoolBellSystem
                     {
                         try { ytUrl = Uri.UnescapeDataString(ytUrl); } catch { }
                         bool openBrowser = reqUrl.Contains("browser=1");
+                        _routingMode = RoutePlayYouTube;
 
                         string listId = ExtractYouTubePlaylistIdFromUrl(ytUrl);
                         string reqVidId = ExtractYouTubeIdFromUrl(ytUrl);
@@ -1140,16 +1145,16 @@ namespace SchoolBellSystem
                                     _ytQueueIndex = allRestricted ? -1 : startIdx;
                                 }
 
-                                if (Log != null) Log(string.Format("📺 YouTube Playlist loaded ({0} videos, {1} embed-restricted) -> {2}", playlistItems.Count, restrictedCount, allRestricted ? "All restricted (use 🌐 Browser button)" : ("Starting #" + (startIdx + 1) + ": " + firstLabel)));
-                                if (!allRestricted && OnYouTubeUrlRequested != null) OnYouTubeUrlRequested(firstUrl, false /* native playlist playback */);
+                                if (LogMessage != null) LogMessage(string.Format("📺 YouTube Playlist loaded ({0} videos, {1} embed-restricted) -> {2}", playlistItems.Count, restrictedCount, allRestricted ? "All restricted (use 🌐 Browser button)" : ("Starting #" + (startIdx + 1) + ": " + firstLabel)));
+                                if (!allRestricted && YouTubeReceived != null) YouTubeReceived(firstUrl, false /* native playlist playback */);
 
                                 string plResp = "{\"success\":true,\"isPlaylist\":true,\"importedCount\":" + playlistItems.Count + ",\"restrictedCount\":" + restrictedCount + ",\"allRestricted\":" + (allRestricted ? "true" : "false") + ",\"startIndex\":" + startIdx + ",\"url\":\"" + EscapeJson(firstUrl) + "\"}";
                                 SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(plResp));
                             }
                             else
                             {
-                                if (Log != null) Log("📺 YouTube Playlist (Native IFrame mode) received from phone: " + ytUrl);
-                                if (OnYouTubeUrlRequested != null) OnYouTubeUrlRequested(ytUrl, false);
+                                if (LogMessage != null) LogMessage("📺 YouTube Playlist (Native IFrame mode) received from phone: " + ytUrl);
+                                if (YouTubeReceived != null) YouTubeReceived(ytUrl, false);
                                 
                                 string fallResp = "{\"success\":true,\"isPlaylist\":true,\"importedCount\":0,\"nativePlaylist\":true,\"url\":\"" + EscapeJson(ytUrl) + "\"}";
                                 SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(fallResp));
@@ -1157,8 +1162,8 @@ namespace SchoolBellSystem
                             return;
                         }
 
-                        if (Log != null) Log("📺 YouTube link received from phone: " + ytUrl);
-                        if (OnYouTubeUrlRequested != null) OnYouTubeUrlRequested(ytUrl, openBrowser);
+                        if (LogMessage != null) LogMessage("📺 YouTube link received from phone: " + ytUrl);
+                        if (YouTubeReceived != null) YouTubeReceived(ytUrl, openBrowser);
                         string ytResp = "{\"success\":true,\"url\":\"" + EscapeJson(ytUrl) + "\"}";
                         SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(ytResp));
                         return;
@@ -1181,7 +1186,7 @@ namespace SchoolBellSystem
                         foreach (string f in files)
                         {
                             string fname = Path.GetFileName(f);
-                            if (fname.StartsWith("mic_announcement", StringComparison.OrdinalIgnoreCase)) continue;
+                            if (fname.IndexOf("mic_announcement", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                             if (!IsSupportedMediaFile(f)) continue;
 
                             long fsize = 0;
@@ -1231,8 +1236,9 @@ namespace SchoolBellSystem
                         if (File.Exists(targetPath))
                         {
                             bool isVid = IsVideoFile(targetPath);
-                            if (Log != null) Log("▶ Replaying saved media from PC: " + fileName);
-                            if (OnMediaReceived != null) OnMediaReceived(targetPath, isVid);
+                            if (LogMessage != null) LogMessage("▶ Replaying saved media from PC: " + fileName);
+                            _currentMediaPath = targetPath; _routingMode = RouteDefaultDesktop;
+                            if (MediaReceived != null) MediaReceived(targetPath, isVid);
                             SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"success\":true}"));
                             return;
                         }
@@ -1268,7 +1274,8 @@ namespace SchoolBellSystem
                         if (File.Exists(targetPath))
                         {
                             try { File.Delete(targetPath); } catch { }
-                            if (Log != null) Log("🗑️ Deleted saved media from PC: " + fileName);
+                            if (string.Equals(_currentMediaPath, targetPath, StringComparison.OrdinalIgnoreCase)) _currentMediaPath = null;
+                            if (LogMessage != null) LogMessage("🗑️ Deleted saved media from PC: " + fileName);
                         }
                     }
                     SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"success\":true}"));
@@ -1303,7 +1310,7 @@ namespace SchoolBellSystem
                             valInt = Math.Max(0, Math.Min(100, valInt));
                             reportedVol = valInt;
                             double fVol = valInt / 100.0;
-                            if (OnVolumeChanged != null) OnVolumeChanged(fVol);
+                            if (VolumeChanged != null) VolumeChanged(fVol);
                         }
                     }
                     else if (GetMasterVolume != null)
@@ -1498,7 +1505,7 @@ namespace SchoolBellSystem
                                     CreatedUtcMs = NowUtcMs()
                                 };
                                 SaveDeckMetadata(info);
-                                if (Log != null) Log(string.Format("📊 Uploaded PDF Presentation: \"{0}\" ({1} slides)", info.Name, info.SlideCount));
+                                if (LogMessage != null) LogMessage(string.Format("📊 Uploaded PDF Presentation: \"{0}\" ({1} slides)", info.Name, info.SlideCount));
                                 if (autoStart) ApplyPresentationControl("start", reqDeckId, 1, null, null, -1, null, null);
 
                                 string okResp = "{\"ok\":true,\"deckId\":\"" + EscapeJson(reqDeckId) + "\",\"name\":\"" + EscapeJson(info.Name) + "\",\"kind\":\"pdf\",\"slideCount\":" + info.SlideCount + "}";
@@ -1526,7 +1533,7 @@ namespace SchoolBellSystem
                                         CreatedUtcMs = NowUtcMs()
                                     };
                                     SaveDeckMetadata(info);
-                                    if (Log != null) Log(string.Format("📊 Converted PowerPoint Presentation: \"{0}\" ({1} slides)", info.Name, info.SlideCount));
+                                    if (LogMessage != null) LogMessage(string.Format("📊 Converted PowerPoint Presentation: \"{0}\" ({1} slides)", info.Name, info.SlideCount));
                                     if (autoStart) ApplyPresentationControl("start", reqDeckId, 1, null, null, -1, null, null);
 
                                     string okResp = "{\"ok\":true,\"deckId\":\"" + EscapeJson(reqDeckId) + "\",\"name\":\"" + EscapeJson(info.Name) + "\",\"kind\":\"" + EscapeJson(pptKind) + "\",\"slideCount\":" + info.SlideCount + "}";
@@ -1612,8 +1619,8 @@ namespace SchoolBellSystem
                                 replyConfig = _standbyConfig.Clone();
                             }
 
-                            if (Log != null) Log("🎭 Uploaded Stage/Projector standby " + (isImg ? "image" : "loop video") + ": " + fname);
-                            if (OnStandbyConfigChanged != null) OnStandbyConfigChanged(replyConfig);
+                            if (LogMessage != null) LogMessage("🎭 Uploaded Stage/Projector standby " + (isImg ? "image" : "loop video") + ": " + fname);
+                            if (StandbyConfigChanged != null) StandbyConfigChanged(replyConfig);
 
                             SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(BuildStandbyConfigJson()));
                             return;
@@ -1645,7 +1652,7 @@ namespace SchoolBellSystem
                             {
                                 uploadFilename = SaveMultipartFile(stream, headerMs, headerEnd + 4, clen, boundary, null);
                                 // Auto-detect if uploaded file is a microphone recording
-                                if (uploadFilename != null && uploadFilename.IndexOf("mic_", StringComparison.OrdinalIgnoreCase) != -1)
+                                if (uploadFilename != null && Path.GetFileName(uploadFilename).IndexOf("mic_", StringComparison.OrdinalIgnoreCase) != -1)
                                 {
                                     isMicBroadcast = true;
                                 }
@@ -1671,16 +1678,17 @@ namespace SchoolBellSystem
                         {
                             if (isMicBroadcast)
                             {
-                                if (Log != null) Log("🎙️ Live PA Announcement received from phone: " + Path.GetFileName(uploadFilename) + (hasChime ? " (with Chime)" : " (Instant)"));
-                                if (OnMicBroadcastReceived != null) OnMicBroadcastReceived(uploadFilename, hasChime);
+                                if (LogMessage != null) LogMessage("🎙️ Live PA Announcement received from phone: " + Path.GetFileName(uploadFilename) + (hasChime ? " (with Chime)" : " (Instant)"));
+                                if (MicAnnouncementReceived != null) MicAnnouncementReceived(uploadFilename, hasChime);
                                 string micResp = "{\"success\":true,\"isMic\":true,\"chime\":" + (hasChime ? "true" : "false") + ",\"filename\":\"" + Path.GetFileName(uploadFilename) + "\"}";
                                 SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(micResp));
                                 return;
                             }
 
                             bool isVid = IsVideoFile(uploadFilename);
-                            if (Log != null) Log("Received media from phone: " + Path.GetFileName(uploadFilename));
-                            if (OnMediaReceived != null) OnMediaReceived(uploadFilename, isVid);
+                            if (LogMessage != null) LogMessage("Received media from phone: " + Path.GetFileName(uploadFilename));
+                            _currentMediaPath = uploadFilename; _routingMode = RouteDefaultDesktop;
+                            if (MediaReceived != null) MediaReceived(uploadFilename, isVid);
 
                             string resp = "{\"success\":true,\"isVideo\":" + (isVid ? "true" : "false") + ",\"filename\":\"" + Path.GetFileName(uploadFilename) + "\"}";
                             SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(resp));

@@ -231,7 +231,7 @@ namespace SchoolBellSystem
                     {
                         string name = Path.GetFileName(f);
                         // Exclude microphone announcement files — these are local PC recordings, not shared media
-                        if (name.StartsWith("mic_announcement", StringComparison.OrdinalIgnoreCase)) continue;
+                        if (name.IndexOf("mic_announcement", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                         if (!IsSupportedMediaFile(f)) continue;
                         result.Add(f);
                     }
