@@ -315,6 +315,7 @@ namespace SchoolBellSystem
                     byte[] payload = ReadExactBytes(stream, (int)len);
                     if (mask == null || payload == null) break;
                     for (int i = 0; i < payload.Length; i++) payload[i] ^= mask[i % 4];
+                    if (Interlocked.Read(ref _liveMicSessionId) != mySid) break;
 
                     if (opcode == 8) { SendWebSocketFrame(stream, 8, new byte[0]); break; }
                     if (opcode == 9) { SendWebSocketFrame(stream, 10, payload); continue; }

@@ -6,6 +6,8 @@ using System.Net;
 using System.Text;
 using System.Threading;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SchoolBellSystem.Tests")]
+
 namespace SchoolBellSystem
 {
     public partial class MobilePortalServer
