@@ -167,7 +167,7 @@ namespace SchoolBellSystem
             }
 
             var ev = _existing ?? new ScheduleEvent();
-            ev.Time = time.ToString("HH:mm");
+            ev.Time = time.ToString("HH:mm", CultureInfo.InvariantCulture);
             ev.Title = string.IsNullOrWhiteSpace(_txtTitle.Text) ? "Bell Event" : _txtTitle.Text.Trim();
             if (_cmbAction.SelectedItem is ComboBoxItem item) ev.ActionType = (string)item.Tag;
             ev.Days = days.Count == DayKeys.Length ? "All" : string.Join(",", days);

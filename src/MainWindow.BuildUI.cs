@@ -295,7 +295,8 @@ namespace SchoolBellSystem
         /// </summary>
         private void UpdateSectorStatus()
         {
-            if (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded)
+            // IsVisible, not IsLoaded: Loaded comes later through the dispatcher, after Show returns.
+            if (_activeVideoPlayer != null && _activeVideoPlayer.IsVisible)
                 SetStatus("PLAYING VIDEO (FULL SCREEN)", "Shared media is playing in the full-screen player.", Color.FromRgb(14, 165, 233));
             else if ((_youtubeProcess != null && !_youtubeProcess.HasExited) || _isExternalBrowserPlaybackActive || (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive()))
                 SetStatus("PLAYING YOUTUBE / WEB", "Phone YouTube or web playback is open in the browser.", Color.FromRgb(220, 38, 38));

@@ -79,6 +79,8 @@ namespace SchoolBellSystem
             {
                 try { _media.Stop(); _media.Close(); } catch { }
                 _isPlaying = false;
+                // A closed player reports no media, so the portal does not keep showing its last file.
+                _files.Clear();
                 try { if (_youtubeProcess != null && !_youtubeProcess.HasExited) _youtubeProcess.Kill(); } catch { }
             };
 
