@@ -24,7 +24,8 @@ namespace SchoolBellSystem
 
         /// <summary>
         /// Raised when a track on _mediaPlayer plays to its end (not on Stop/StopAll or while the
-        /// siren loops).
+        /// siren loops). StopAll drops its handlers with the callback, so a stopped track's
+        /// handler does not count a later track's end.
         /// </summary>
         public event EventHandler MediaEnded;
 
@@ -771,6 +772,7 @@ namespace SchoolBellSystem
             _hasReplayableTrack = false;
             
             _onMediaEndedCallback = null;
+            MediaEnded = null;
             _bellCompletedCallback = null;
             
             try { _mediaPlayer.Stop(); _mediaPlayer.Close(); } catch { }
