@@ -517,6 +517,8 @@ namespace SchoolBellSystem
     function onPlayerStateChange(event) {
       if (event.data === 1) { // PLAYING
         hideClickOverlay();
+        var notice = document.getElementById('statusNotice');
+        if (notice) notice.style.display = 'none'; // a skipped video's notice must not cover the next one
       } else if (event.data === 5 || event.data === -1) { // CUED or UNSTARTED
         try { event.target.playVideo(); } catch (e) {}
       } else if (event.data === YT.PlayerState.ENDED) {
@@ -569,7 +571,9 @@ namespace SchoolBellSystem
           } else if (cmd.indexOf('loadlist:') === 0) {
             var parts = rawCmd.substring(9).split('|');
             listId = parts[0];
-            if (player && player.loadPlaylist) player.loadPlaylist({ list: parts[0], listType: 'playlist' });
+            // A start video (playlistId|videoId) is reopened as a fresh page would open it.
+            if (parts[1]) location.replace('/youtube_player?v=' + encodeURIComponent(parts[1]) + '&list=' + encodeURIComponent(parts[0]));
+            else if (player && player.loadPlaylist) player.loadPlaylist({ list: parts[0], listType: 'playlist' });
           } else if (cmd.indexOf('load:') === 0) {
             videoId = rawCmd.substring(5);
             listId = '';

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 
@@ -26,7 +27,12 @@ namespace SchoolBellSystem.Tests
         {
             CleanUp();
             Directory.CreateDirectory(AudioDir);
-            File.WriteAllBytes(PfxPath, CreateTestPfx("SchoolBellSecurePortal"));
+            // Mono's PKCS#8 writer pads a short RSA value with a zero byte that Mono's PKCS#12 reader
+            // refuses (about one key in 80): that file loads without its key and the portal starts
+            // without HTTPS, so such a key is drawn again.
+            byte[] pfx;
+            do { pfx = CreateTestPfx("SchoolBellSecurePortal"); } while (!new X509Certificate2(pfx, "SchoolBellSecurePortal").HasPrivateKey);
+            File.WriteAllBytes(PfxPath, pfx);
         }
 
         public void Dispose()
