@@ -37,32 +37,12 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
-        /// A flat button with 6 px rounded corners; a width of 0 leaves the width automatic.
+        /// The bell tone dialog's button, spaced for a row of buttons.
         /// </summary>
         private static Button CreateStyledButton(string content, Color bgColor, int width = 0)
         {
-            var border = new FrameworkElementFactory(typeof(Border));
-            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
-            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
-            var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-            presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            presenter.SetValue(ContentPresenter.MarginProperty, new Thickness(12, 6, 12, 6));
-            border.AppendChild(presenter);
-
-            var btn = new Button
-            {
-                Content = content,
-                Background = new SolidColorBrush(bgColor),
-                Foreground = Brushes.White,
-                FontSize = 11,
-                FontWeight = FontWeights.Bold,
-                Cursor = Cursors.Hand,
-                Height = 34,
-                HorizontalAlignment = HorizontalAlignment.Left,
-                Template = new ControlTemplate(typeof(Button)) { VisualTree = border }
-            };
-            if (width > 0) btn.Width = width;
+            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
+            btn.Margin = new Thickness(8, 0, 0, 0);
             return btn;
         }
 

@@ -218,7 +218,7 @@ namespace SchoolBellSystem
         /// leaves the width automatic. A height of 0 or less also leaves it automatic, though the
         /// default height is 34.
         /// </summary>
-        private static Button CreateStyledButton(string content, System.Windows.Media.Color bgColor, System.Windows.Media.Color fgColor, int width = 0, int height = 34, double fontSize = 11, bool isBold = true)
+        internal static Button CreateStyledButton(string content, System.Windows.Media.Color bgColor, System.Windows.Media.Color fgColor, int width = 0, int height = 34, double fontSize = 11, bool isBold = true)
         {
             var btn = new Button
             {

@@ -58,31 +58,13 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
-        /// A flat button with 6 px rounded corners and a fixed width.
+        /// The bell tone dialog's button, spaced for a row of buttons.
         /// </summary>
         private static Button CreateStyledButton(string content, Color bgColor, int width)
         {
-            var border = new FrameworkElementFactory(typeof(Border));
-            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
-            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
-            var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-            presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            border.AppendChild(presenter);
-
-            return new Button
-            {
-                Content = content,
-                Background = new SolidColorBrush(bgColor),
-                Foreground = Brushes.White,
-                FontSize = 11,
-                FontWeight = FontWeights.Bold,
-                Cursor = Cursors.Hand,
-                Width = width,
-                Height = 34,
-                Margin = new Thickness(8, 0, 0, 0),
-                Template = new ControlTemplate(typeof(Button)) { VisualTree = border }
-            };
+            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
+            btn.Margin = new Thickness(8, 0, 0, 0);
+            return btn;
         }
 
         private void BuildUI()
