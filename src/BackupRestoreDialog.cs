@@ -36,16 +36,6 @@ namespace SchoolBellSystem
             BuildUI();
         }
 
-        /// <summary>
-        /// The bell tone dialog's button, spaced for a row of buttons.
-        /// </summary>
-        private static Button CreateStyledButton(string content, Color bgColor, int width = 0)
-        {
-            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
-            btn.Margin = new Thickness(8, 0, 0, 0);
-            return btn;
-        }
-
         private static Border CreateSection(string caption, string text, UIElement body)
         {
             var sp = new StackPanel();
@@ -75,17 +65,17 @@ namespace SchoolBellSystem
             var exportStack = new StackPanel();
             _chkIncludeAudio = new CheckBox { Content = "Include audio files (bells, announcements, songs, gathas)", Foreground = Brushes.White, IsChecked = true, Margin = new Thickness(0, 0, 0, 10) };
             exportStack.Children.Add(_chkIncludeAudio);
-            var btnExport = CreateStyledButton("💾 Export Backup...", Color.FromRgb(2, 132, 199));
+            var btnExport = BellToneManagerDialog.CreateRowButton("💾 Export Backup...", Color.FromRgb(2, 132, 199));
             btnExport.Click += (s, e) => ExportBackup();
             exportStack.Children.Add(btnExport);
             mainStack.Children.Add(CreateSection("EXPORT", "Save the schedules, settings and holidays to a .zip file.", exportStack));
 
             // Import
-            var btnImport = CreateStyledButton("📂 Restore From Backup...", Color.FromRgb(217, 119, 6));
+            var btnImport = BellToneManagerDialog.CreateRowButton("📂 Restore From Backup...", Color.FromRgb(217, 119, 6));
             btnImport.Click += (s, e) => ImportBackup();
             mainStack.Children.Add(CreateSection("RESTORE", "Replace the current settings (and audio files in the backup) with a .zip made by Export.", btnImport));
 
-            var btnClose = CreateStyledButton("Close", Color.FromRgb(71, 85, 105), 90);
+            var btnClose = BellToneManagerDialog.CreateRowButton("Close", Color.FromRgb(71, 85, 105), 90);
             btnClose.HorizontalAlignment = HorizontalAlignment.Right;
             btnClose.Click += (s, e) => this.Close();
             mainStack.Children.Add(btnClose);

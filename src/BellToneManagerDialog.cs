@@ -214,6 +214,16 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
+        /// A white-on-colour styled button spaced for a row of buttons, as the other dialogs use.
+        /// </summary>
+        internal static Button CreateRowButton(string content, System.Windows.Media.Color bgColor, int width = 0)
+        {
+            var btn = CreateStyledButton(content, bgColor, System.Windows.Media.Colors.White, width);
+            btn.Margin = new Thickness(8, 0, 0, 0);
+            return btn;
+        }
+
+        /// <summary>
         /// This makes a flat button with 6 px rounded corners and a hover colour. A width of 0
         /// leaves the width automatic. A height of 0 or less also leaves it automatic, though the
         /// default height is 34.

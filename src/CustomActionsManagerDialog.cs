@@ -54,16 +54,6 @@ namespace SchoolBellSystem
             BuildUI();
         }
 
-        /// <summary>
-        /// The bell tone dialog's button, spaced for a row of buttons.
-        /// </summary>
-        private static Button CreateStyledButton(string content, Color bgColor, int width = 0)
-        {
-            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
-            btn.Margin = new Thickness(8, 0, 0, 0);
-            return btn;
-        }
-
         private void BuildUI()
         {
             var mainGrid = new Grid { Margin = new Thickness(22) };
@@ -103,7 +93,7 @@ namespace SchoolBellSystem
             var editor = new StackPanel();
             _txtName = AddField(editor, "Name");
             _txtAudioPath = AddField(editor, "Audio file (absolute, relative to the program folder, or a name in an Audio folder)");
-            var btnBrowse = CreateStyledButton("📂 Browse...", Color.FromRgb(51, 65, 85));
+            var btnBrowse = BellToneManagerDialog.CreateRowButton("📂 Browse...", Color.FromRgb(51, 65, 85));
             btnBrowse.HorizontalAlignment = HorizontalAlignment.Left;
             btnBrowse.Click += (s, e) =>
             {
@@ -124,11 +114,11 @@ namespace SchoolBellSystem
             _txtVolume = AddField(editor, "Volume (% of master volume)");
 
             var editorButtons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-            var btnSave = CreateStyledButton("✓ Save Changes", Color.FromRgb(5, 150, 105));
+            var btnSave = BellToneManagerDialog.CreateRowButton("✓ Save Changes", Color.FromRgb(5, 150, 105));
             btnSave.Click += (s, e) => SaveSelectedAction();
-            var btnPreview = CreateStyledButton("▶ Preview", Color.FromRgb(217, 119, 6));
+            var btnPreview = BellToneManagerDialog.CreateRowButton("▶ Preview", Color.FromRgb(217, 119, 6));
             btnPreview.Click += (s, e) => PreviewAudio();
-            var btnStop = CreateStyledButton("⏹ Stop", Color.FromRgb(220, 38, 38));
+            var btnStop = BellToneManagerDialog.CreateRowButton("⏹ Stop", Color.FromRgb(220, 38, 38));
             btnStop.Click += (s, e) =>
             {
                 _audioManager.StopAll();
@@ -147,7 +137,7 @@ namespace SchoolBellSystem
 
             // 3. Footer
             var footer = new DockPanel();
-            var btnAdd = CreateStyledButton("＋ Add Action", Color.FromRgb(2, 132, 199));
+            var btnAdd = BellToneManagerDialog.CreateRowButton("＋ Add Action", Color.FromRgb(2, 132, 199));
             btnAdd.Click += (s, e) =>
             {
                 var act = new CustomAction();
@@ -156,9 +146,9 @@ namespace SchoolBellSystem
                 RefreshList(act);
                 ShowNotification("✓ Added '" + act.Name + "'. Edit its fields and save.", true);
             };
-            var btnDelete = CreateStyledButton("🗑 Delete Action", Color.FromRgb(153, 27, 27));
+            var btnDelete = BellToneManagerDialog.CreateRowButton("🗑 Delete Action", Color.FromRgb(153, 27, 27));
             btnDelete.Click += (s, e) => DeleteSelectedAction();
-            var btnClose = CreateStyledButton("Close", Color.FromRgb(71, 85, 105), 90);
+            var btnClose = BellToneManagerDialog.CreateRowButton("Close", Color.FromRgb(71, 85, 105), 90);
             btnClose.Margin = new Thickness(0);
             btnClose.Click += (s, e) => this.Close();
             DockPanel.SetDock(btnClose, Dock.Right);

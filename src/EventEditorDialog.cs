@@ -57,16 +57,6 @@ namespace SchoolBellSystem
             BuildUI();
         }
 
-        /// <summary>
-        /// The bell tone dialog's button, spaced for a row of buttons.
-        /// </summary>
-        private static Button CreateStyledButton(string content, Color bgColor, int width)
-        {
-            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
-            btn.Margin = new Thickness(8, 0, 0, 0);
-            return btn;
-        }
-
         private void BuildUI()
         {
             // Fields start from the given event, or from a new event's defaults.
@@ -110,10 +100,10 @@ namespace SchoolBellSystem
             mainGrid.Children.Add(fields);
 
             var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var btnOk = CreateStyledButton("✓ OK", Color.FromRgb(5, 150, 105), 100);
+            var btnOk = BellToneManagerDialog.CreateRowButton("✓ OK", Color.FromRgb(5, 150, 105), 100);
             btnOk.IsDefault = true;
             btnOk.Click += (s, e) => ApplyAndClose();
-            var btnCancel = CreateStyledButton("Cancel", Color.FromRgb(71, 85, 105), 100);
+            var btnCancel = BellToneManagerDialog.CreateRowButton("Cancel", Color.FromRgb(71, 85, 105), 100);
             btnCancel.IsCancel = true;
             footer.Children.Add(btnOk);
             footer.Children.Add(btnCancel);

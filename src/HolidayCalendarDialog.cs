@@ -37,16 +37,6 @@ namespace SchoolBellSystem
             BuildUI();
         }
 
-        /// <summary>
-        /// The bell tone dialog's button, spaced for a row of buttons.
-        /// </summary>
-        private static Button CreateStyledButton(string content, Color bgColor, int width = 0)
-        {
-            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
-            btn.Margin = new Thickness(8, 0, 0, 0);
-            return btn;
-        }
-
         private void BuildUI()
         {
             var mainGrid = new Grid { Margin = new Thickness(22) };
@@ -76,7 +66,7 @@ namespace SchoolBellSystem
 
             var addRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
             _datePicker = new DatePicker { Width = 180, Height = 30, SelectedDate = DateTime.Today };
-            var btnAdd = CreateStyledButton("＋ Add Holiday", Color.FromRgb(5, 150, 105));
+            var btnAdd = BellToneManagerDialog.CreateRowButton("＋ Add Holiday", Color.FromRgb(5, 150, 105));
             btnAdd.Click += (s, e) => AddSelectedDate();
             addRow.Children.Add(_datePicker);
             addRow.Children.Add(btnAdd);
@@ -94,7 +84,7 @@ namespace SchoolBellSystem
             mainGrid.Children.Add(_lstDates);
 
             var footer = new DockPanel();
-            var btnRemove = CreateStyledButton("🗑 Remove Selected Date", Color.FromRgb(153, 27, 27));
+            var btnRemove = BellToneManagerDialog.CreateRowButton("🗑 Remove Selected Date", Color.FromRgb(153, 27, 27));
             btnRemove.Margin = new Thickness(0);
             btnRemove.HorizontalAlignment = HorizontalAlignment.Left;
             btnRemove.Click += (s, e) =>
@@ -103,7 +93,7 @@ namespace SchoolBellSystem
                 _config.HolidayDates.Remove((string)item.Tag);
                 SaveAndNotify();
             };
-            var btnClose = CreateStyledButton("Close", Color.FromRgb(71, 85, 105), 90);
+            var btnClose = BellToneManagerDialog.CreateRowButton("Close", Color.FromRgb(71, 85, 105), 90);
             btnClose.Click += (s, e) => this.Close();
             DockPanel.SetDock(btnClose, Dock.Right);
             footer.Children.Add(btnClose);

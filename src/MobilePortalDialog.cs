@@ -44,16 +44,6 @@ namespace SchoolBellSystem
             BuildUI();
         }
 
-        /// <summary>
-        /// The bell tone dialog's button, spaced for a row of buttons.
-        /// </summary>
-        private static Button CreateStyledButton(string content, Color bgColor, int width = 0)
-        {
-            var btn = BellToneManagerDialog.CreateStyledButton(content, bgColor, Colors.White, width);
-            btn.Margin = new Thickness(8, 0, 0, 0);
-            return btn;
-        }
-
         private static Border CreateSection(string caption, UIElement body)
         {
             var sp = new StackPanel();
@@ -114,7 +104,7 @@ namespace SchoolBellSystem
 
             // Section 2: adapter picker
             var adapterRow = new DockPanel();
-            var btnApply = CreateStyledButton("✓ Use Adapter", Color.FromRgb(5, 150, 105));
+            var btnApply = BellToneManagerDialog.CreateRowButton("✓ Use Adapter", Color.FromRgb(5, 150, 105));
             btnApply.Click += (s, e) => ApplySelectedAdapter();
             DockPanel.SetDock(btnApply, Dock.Right);
             adapterRow.Children.Add(btnApply);
@@ -133,7 +123,7 @@ namespace SchoolBellSystem
             };
             _lstMedia.MouseDoubleClick += (s, e) => PlaySelectedMedia();
             mediaStack.Children.Add(_lstMedia);
-            var btnPlay = CreateStyledButton("▶ Play on this PC", Color.FromRgb(2, 132, 199));
+            var btnPlay = BellToneManagerDialog.CreateRowButton("▶ Play on this PC", Color.FromRgb(2, 132, 199));
             btnPlay.HorizontalAlignment = HorizontalAlignment.Left;
             btnPlay.Margin = new Thickness(0, 8, 0, 0);
             btnPlay.Click += (s, e) => PlaySelectedMedia();
@@ -144,7 +134,7 @@ namespace SchoolBellSystem
             Grid.SetRow(scroll, 1);
             mainGrid.Children.Add(scroll);
 
-            var btnClose = CreateStyledButton("Close", Color.FromRgb(71, 85, 105), 90);
+            var btnClose = BellToneManagerDialog.CreateRowButton("Close", Color.FromRgb(71, 85, 105), 90);
             btnClose.HorizontalAlignment = HorizontalAlignment.Right;
             btnClose.Click += (s, e) => this.Close();
             Grid.SetRow(btnClose, 2);
