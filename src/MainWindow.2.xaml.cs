@@ -773,11 +773,16 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
-        /// The event title, not the action name, is reported as finished.
+        /// Rings the post-audio bells of the sequence, then reports the event title, not the
+        /// action name, as finished.
         /// </summary>
         private void FinishCustomAction(CustomAction act, string displayName)
         {
-            CompleteCurrentScheduledEvent(displayName);
+            Action complete = () => CompleteCurrentScheduledEvent(displayName);
+            if (act.BellSequence == "BellAfter") _audioManager.RingBellOnce(complete);
+            else if (act.BellSequence == "DoubleBellAfter" || act.BellSequence == "DoubleBeforeAndAfter") _audioManager.RingBellTwice(complete);
+            else if (act.BellSequence == "TripleBellAfter") _audioManager.RingBellTriple(complete);
+            else complete();
         }
 
         /// <summary>

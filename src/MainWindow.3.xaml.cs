@@ -119,11 +119,12 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
-        /// Only "pause" acts here. Duck and voice_duck are handled by the ramp timer, and keep does
-        /// nothing. This runs on the dispatcher because it touches the video window.
+        /// "pause" acts here. Duck and voice_duck are handled by the ramp timer, started here, and
+        /// keep does nothing. This runs on the dispatcher because it touches the video window.
         /// </summary>
         private void ApplyPcMicBackgroundMode(string bgMode)
         {
+            EnsureDuckRampTimerRunning();
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 try
@@ -485,6 +486,14 @@ namespace SchoolBellSystem
                             AddLog("📢 Opening requested URL in modern browser tab: " + normalizedUrl);
                             OpenRemoteYouTubeOrUrl(normalizedUrl);
                         }
+                        return;
+                    }
+
+                    // Fullscreen, queue and playlist playback runs on the portal's player page,
+                    // which the phone's remote reaches through /youtube_poll.
+                    if (_mobilePortal != null)
+                    {
+                        OnMobileYouTubeBroadcast(normalizedUrl, false);
                         return;
                     }
 

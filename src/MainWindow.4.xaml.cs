@@ -78,6 +78,8 @@ namespace SchoolBellSystem
                             {
                                 // A missing config falls back to a volume of 0.95.
                                 _liveMicPlayer.Start(sampleRate, smoothMode, _config != null ? _config.MasterVolume : 0.95);
+                                // The ramp timer stopped while the player was not running.
+                                EnsureDuckRampTimerRunning();
                             }
                         }, 0.2);
                     }

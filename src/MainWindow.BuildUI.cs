@@ -324,12 +324,11 @@ namespace SchoolBellSystem
         }
 
         /// <summary>
-        /// A YouTube address plays in the kiosk player; any other address opens in the browser.
+        /// Opens the address, YouTube or other, in the PC's browser.
         /// </summary>
         private void OpenRemoteYouTubeOrUrl(string url)
         {
-            string lower = url.ToLower();
-            OnMobileYouTubeBroadcast(url, !(lower.Contains("youtube.com") || lower.Contains("youtu.be")));
+            OnMobileYouTubeBroadcast(url, true);
         }
     }
 }
