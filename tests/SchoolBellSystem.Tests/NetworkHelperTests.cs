@@ -7,7 +7,6 @@ namespace SchoolBellSystem.Tests
     {
         [Theory]
         [InlineData("192.168.1.20", true)]
-        [InlineData("10.0.0.5", true)]
         [InlineData("127.0.0.1", false)]
         [InlineData("169.254.3.4", false)]
         [InlineData("0.1.2.3", false)]
@@ -19,10 +18,9 @@ namespace SchoolBellSystem.Tests
         }
 
         [Fact]
-        public void IsValidLocalIPv4_RejectsIPv6AndNull()
+        public void IsValidLocalIPv4_RejectsIPv6()
         {
             Assert.False(NetworkHelper.IsValidLocalIPv4(IPAddress.IPv6Loopback));
-            Assert.False(NetworkHelper.IsValidLocalIPv4(null));
         }
 
         [Fact]

@@ -118,6 +118,29 @@ namespace SchoolBellSystem.Tests
         }
 
         [Fact]
+        public void PcMicRoutes_HandTheRequestToTheController_AndAnswerWithItsJson()
+        {
+            using (var host = new PortalHost())
+            {
+                Assert.Contains("PC Mic controller unavailable", host.Send("POST", "/pc_mic_control?active=1", null, null).Text);
+                Assert.Contains("\"devices\":[]", host.Get("/pc_mic_status").Text);
+
+                object[] got = null;
+                host.Server.PcMicControlRequested = (active, device, gain, gate, bg, sens) =>
+                {
+                    got = new object[] { active, device, gain, gate, bg, sens };
+                    return "{\"active\":true}";
+                };
+                host.Server.GetPcMicStatusJson = () => "{\"active\":true,\"level\":42}";
+
+                HttpReply reply = host.Send("POST", "/pc_mic_control?active=on&device=2", Encoding.UTF8.GetBytes("gain=150&gate=0&bg=voice_duck&sens=high"), "application/x-www-form-urlencoded");
+                Assert.Equal("{\"active\":true}", reply.Text);
+                Assert.Equal(new object[] { true, 2, 150, false, "voice_duck", "high" }, got);
+                Assert.Equal("{\"active\":true,\"level\":42}", host.Get("/pc_mic_status").Text);
+            }
+        }
+
+        [Fact]
         public void Standby_UploadSetMediaAndDelete_AndTheTitleSurvivesAReload()
         {
             using (var host = new PortalHost())

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -51,6 +52,22 @@ namespace SchoolBellSystem.Tests
         {
             Match m = Regex.Match(queueJson, "\\{\"id\":\"(\\w+)\",\"label\":\"[^\"]*\",\"restricted\":\\w+,\"active\":true\\}");
             return m.Success ? m.Groups[1].Value : null;
+        }
+
+        [Fact]
+        public void YouTubeLink_ReachesYouTubeReceivedWithTheBrowserFlag_AndWithoutUrlIs400()
+        {
+            using (var host = new PortalHost())
+            {
+                var received = new List<Tuple<string, bool>>();
+                host.Server.YouTubeReceived += (url, browser) => received.Add(Tuple.Create(url, browser));
+                string link = "https://www.youtube.com/watch?v=vidAAAAAAA1";
+
+                Assert.Equal(200, host.Get("/youtube?browser=0&url=" + Uri.EscapeDataString(link)).Status);
+                Assert.Equal(200, host.Get("/youtube?browser=1&url=" + Uri.EscapeDataString(link)).Status);
+                Assert.Equal(new[] { Tuple.Create(link, false), Tuple.Create(link, true) }, received);
+                Assert.Equal(400, host.Get("/youtube").Status);
+            }
         }
 
         [Fact]

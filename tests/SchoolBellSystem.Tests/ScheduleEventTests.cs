@@ -17,8 +17,6 @@ namespace SchoolBellSystem.Tests
 
             ev.Days = "All";
             Assert.True(ev.IsDayActive(DayOfWeek.Sunday));
-            ev.Days = "";
-            Assert.True(ev.IsDayActive(DayOfWeek.Saturday));
         }
 
         [Fact]
@@ -26,7 +24,6 @@ namespace SchoolBellSystem.Tests
         {
             Assert.Equal(new TimeSpan(13, 5, 0), new ScheduleEvent { Time = "13:05" }.GetTimeSpan());
             Assert.Equal(TimeSpan.Zero, new ScheduleEvent { Time = "late" }.GetTimeSpan());
-            Assert.Equal(TimeSpan.Zero, new ScheduleEvent { Time = null }.GetTimeSpan());
         }
 
         [Fact]

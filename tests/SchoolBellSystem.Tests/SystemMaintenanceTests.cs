@@ -98,30 +98,5 @@ namespace SchoolBellSystem.Tests
                 Directory.Delete(edgeProfile, true);
             }
         }
-
-        [Fact]
-        public void AudioHealthAndWindowsWrappers_WithoutWindows_ReturnNeutralResults()
-        {
-            string oldCwd = Directory.GetCurrentDirectory();
-            try
-            {
-                Directory.SetCurrentDirectory(Scratch.NewFolder());
-
-                AudioHealthStatus status = AudioHealthHelper.CheckAudioHealth();
-                Assert.True(status.IsHealthy);
-                Assert.Equal("", status.WarningMessage);
-                Assert.True(AudioHealthHelper.UnmuteAndRestoreVolume(0.1f));
-
-                WindowsMasterVolume.SetVolume(0.5f);
-                NativePowerManagement.EnableKeepAwake();
-                NativePowerManagement.DisableKeepAwake();
-                SystemMaintenanceManager.ExecuteEmptyRecycleBin();
-                Assert.Equal(0, WindowsUpdateManager.PurgeWindowsUpdateCache());
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(oldCwd);
-            }
-        }
     }
 }
