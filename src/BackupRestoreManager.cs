@@ -153,8 +153,10 @@ namespace SchoolBellSystem
                     // Zip-slip canonical path validation
                     string targetFullPath = Path.GetFullPath(Path.Combine(fullBase, safeEntryPath));
                     // GetFullPath collapses '..', so an entry such as Audio\..\..\x resolves
-                    // outside the base folder and is dropped.
-                    if (!targetFullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase))
+                    // outside the base folder, and Audio\..\x outside the Audio folder; both are
+                    // dropped.
+                    string allowedRoot = isAudio ? Path.Combine(fullBase, "Audio\\") : fullBase;
+                    if (!targetFullPath.StartsWith(allowedRoot, StringComparison.OrdinalIgnoreCase))
                     {
                         continue; // Drop suspicious entries pointing outside application root
                     }

@@ -247,6 +247,7 @@ namespace SchoolBellSystem
 
             var tmpl = new ControlTemplate(typeof(Button));
             var border = new FrameworkElementFactory(typeof(Border));
+            border.Name = "ButtonBorder";
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
             // Background, border and foreground are template-bound rather than fixed. Setting
             // btn.Background later, as the Browse handler does, therefore repaints the button.
@@ -277,10 +278,10 @@ namespace SchoolBellSystem
                 Property = UIElement.IsMouseOverProperty,
                 Value = true
             };
-            // The trigger sets the Button's Background, and the border follows it through its
-            // template binding. It reverts when the mouse leaves, unless Background was later set
-            // locally, in which case the local value wins.
-            trigger.Setters.Add(new Setter(Button.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b))));
+            // The trigger sets the border's Background, which outranks its template binding to
+            // the Button's local Background; the border follows the Button again when the mouse
+            // leaves.
+            trigger.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b)), "ButtonBorder"));
             tmpl.Triggers.Add(trigger);
 
             btn.Template = tmpl;

@@ -39,6 +39,11 @@ namespace SchoolBellSystem
                     {
                         string productName = osKey.GetValue("ProductName") as string ?? "";
                         string displayVersion = osKey.GetValue("DisplayVersion") as string ?? "";
+                        // Windows 11 keeps "Windows 10" in ProductName; its builds start at 22000.
+                        int build;
+                        if (productName.StartsWith("Windows 10", StringComparison.OrdinalIgnoreCase) &&
+                            int.TryParse(osKey.GetValue("CurrentBuildNumber") as string, out build) && build >= 22000)
+                            productName = "Windows 11" + productName.Substring("Windows 10".Length);
                         if (!string.IsNullOrEmpty(productName))
                         {
                             // "Windows 10 Pro" with "22H2" gives "Windows 10 Pro 22H2"; with no
