@@ -26,8 +26,8 @@ namespace SchoolBellSystem
         /// </summary>
         public static AudioHealthStatus CheckAudioHealth()
         {
-            // Starts out healthy. Only a missing device, a failed activation, mute or low volume
-            // turns it unhealthy.
+            // Starts out healthy. Only a missing device, a failed activation, a failed query, mute
+            // or low volume turns it unhealthy.
             var status = new AudioHealthStatus
             {
                 IsHealthy = true,
@@ -95,11 +95,11 @@ namespace SchoolBellSystem
                     status.WarningMessage = $"PC master speaker volume is very low ({volPercent}%). Increase volume for PA amplifier.";
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Any exception in the query is reported as healthy with no warning.
-                status.IsHealthy = true;
-                status.WarningMessage = "";
+                // A query that fails cannot vouch for the speakers, so it is reported as a warning.
+                status.IsHealthy = false;
+                status.WarningMessage = "Audio output status could not be read (" + ex.Message + "). Check Windows Sound settings.";
             }
             finally
             {

@@ -65,6 +65,9 @@ namespace SchoolBellSystem
 
             _bellPlayer.MediaEnded += BellPlayer_MediaEnded;
             _bellPlayer.MediaFailed += (s, e) => Log("Bell playback error: " + e.ErrorException.Message);
+            // A failed open or decode ends the bell as its end would, and the next ring opens the
+            // file again instead of rewinding the failed media.
+            _bellPlayer.MediaFailed += (s, e) => { _loadedBellPath = null; BellPlayer_MediaEnded(s, e); };
 
             _mediaPlayer.MediaEnded += MediaPlayer_MediaEnded;
             _mediaPlayer.MediaFailed += (s, e) =>
@@ -128,8 +131,10 @@ namespace SchoolBellSystem
             try
             {
                 _bellPlayer.Stop();
-                // Clearing the callback keeps a stopped bell from running its onComplete chain.
+                // Clearing the callback and stopping the pending timer keep a stopped bell from
+                // running its onComplete chain.
                 _bellCompletedCallback = null;
+                if (_bellTimer != null) _bellTimer.Stop();
             }
             catch { }
         }
@@ -220,6 +225,7 @@ namespace SchoolBellSystem
                 // default delay, onComplete runs after 5.0s. The timer ticks on the dispatcher of
                 // the calling thread.
                 var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(simulatedDur) };
+                _bellTimer = timer;
                 timer.Tick += (s, e) =>
                 {
                     timer.Stop();
@@ -237,6 +243,7 @@ namespace SchoolBellSystem
                     Log(string.Format("Bell chime finished. Pausing {0:F1}s before next audio...", delayToUse));
                     // Delay after bell tone ends
                     var delayTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(delayToUse) };
+                    _bellTimer = delayTimer;
                     delayTimer.Tick += (s, e) =>
                     {
                         delayTimer.Stop();
@@ -283,6 +290,9 @@ namespace SchoolBellSystem
 
         // Set by RingBellOnce, invoked when the bell tone finishes.
         private Action _bellCompletedCallback;
+        // The running simulated chime, post-bell delay or pause between bells; StopBell and
+        // StopAll stop it so a stopped sequence goes no further.
+        private System.Windows.Threading.DispatcherTimer _bellTimer;
         private string _loadedBellPath = null; // tracks whether player has the right file
 
         private void BellPlayer_MediaEnded(object sender, EventArgs e)
@@ -309,6 +319,7 @@ namespace SchoolBellSystem
             {
                 Log(string.Format("Bell 1/2 finished. Waiting {0:F1}s pause before Bell 2/2...", pauseSec));
                 var pauseTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(pauseSec) };
+                _bellTimer = pauseTimer;
                 pauseTimer.Tick += (s, e) =>
                 {
                     pauseTimer.Stop();
@@ -327,6 +338,7 @@ namespace SchoolBellSystem
             {
                 Log(string.Format("Bell 1/3 finished. Waiting {0:F1}s pause before Bell 2/3...", pauseSec));
                 var pauseTimer1 = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(pauseSec) };
+                _bellTimer = pauseTimer1;
                 pauseTimer1.Tick += (s, e) =>
                 {
                     pauseTimer1.Stop();
@@ -335,6 +347,7 @@ namespace SchoolBellSystem
                     {
                         Log(string.Format("Bell 2/3 finished. Waiting {0:F1}s pause before Bell 3/3...", pauseSec));
                         var pauseTimer2 = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(pauseSec) };
+                        _bellTimer = pauseTimer2;
                         pauseTimer2.Tick += (s2, e2) =>
                         {
                             pauseTimer2.Stop();
@@ -774,6 +787,7 @@ namespace SchoolBellSystem
             _onMediaEndedCallback = null;
             MediaEnded = null;
             _bellCompletedCallback = null;
+            if (_bellTimer != null) _bellTimer.Stop();
             
             try { _mediaPlayer.Stop(); _mediaPlayer.Close(); } catch { }
             _mediaPlayer.Volume = _volume; // restore volume limit
