@@ -110,7 +110,7 @@ namespace SchoolBellSystem
 
             _txtDelay = AddField(editor, "Delay between bell and audio (seconds)");
             _txtIcon = AddField(editor, "Icon (emoji)");
-            _txtRepeat = AddField(editor, "Number of audio plays (0 = once)");
+            _txtRepeat = AddField(editor, "Number of audio repeats (0 = play once)");
             _txtVolume = AddField(editor, "Volume (% of master volume)");
 
             var editorButtons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };

@@ -221,7 +221,8 @@ namespace SchoolBellSystem
                     
                     // The gatha's own completion and the 3.5 s cap both call this. The flag lets
                     // only the first of them advance the timeline, so a clip that ends early
-                    // doesn't also advance when the timer fires later.
+                    // doesn't also advance when the timer fires later; a cap that comes first
+                    // stops the gatha.
                     bool mgDone = false;
                     Action playNextAfterMG = () =>
                     {
@@ -231,7 +232,7 @@ namespace SchoolBellSystem
                     };
                     
                     _audioManager.PlayMorningGatha(playNextAfterMG);
-                    ScheduleSimulationPause(3.5, playNextAfterMG);
+                    ScheduleSimulationPause(3.5, () => { if (!mgDone) _audioManager.StopMorningSongs(); playNextAfterMG(); });
                     break;
 
                 case "PlayEndGatha":
@@ -240,7 +241,7 @@ namespace SchoolBellSystem
                               ev.GetAccentColor());
                     
                     // Same once-only guard as the morning gatha: the clip's end or the 3.5 s cap,
-                    // whichever comes first.
+                    // whichever comes first, the cap stopping the gatha.
                     bool egDone = false;
                     Action playNextAfterEG = () =>
                     {
@@ -250,7 +251,7 @@ namespace SchoolBellSystem
                     };
                     
                     _audioManager.PlayEndGatha(playNextAfterEG);
-                    ScheduleSimulationPause(3.5, playNextAfterEG);
+                    ScheduleSimulationPause(3.5, () => { if (!egDone) _audioManager.StopMorningSongs(); playNextAfterEG(); });
                     break;
 
                 case "MorningAssembly":

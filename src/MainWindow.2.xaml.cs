@@ -677,7 +677,7 @@ namespace SchoolBellSystem
                     // finishes the action.
                     if (act.ActionRepeatCount > 0)
                     {
-                        int playsLeft = act.ActionRepeatCount;
+                        int playsLeft = act.ActionRepeatCount + 1;
                         repeatHandler = (s, e) =>
                         {
                             playsLeft--;

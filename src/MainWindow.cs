@@ -312,11 +312,13 @@ namespace SchoolBellSystem
 
             // A UI build failure is logged and startup carries on. UI fields may then stay null,
             // which is why handlers check them.
-            try { File.AppendAllText(startupLog, "[TRACE] Step 6: Building UI\n"); BuildUI(); File.AppendAllText(startupLog, "[TRACE] Step 6b: UI built successfully\n"); } catch (Exception ex) { File.AppendAllText(startupLog, "[TRACE] Step 6 ERROR: " + ex.ToString() + "\n"); }
+            try { File.AppendAllText(startupLog, "[TRACE] Step 6: Building UI\n"); } catch { }
+            try { BuildUI(); File.AppendAllText(startupLog, "[TRACE] Step 6b: UI built successfully\n"); } catch (Exception ex) { try { File.AppendAllText(startupLog, "[TRACE] Step 6 ERROR: " + ex.ToString() + "\n"); } catch { } }
 
             // If the portal fails to start, the failure is logged and the window still opens. The
             // URL is still logged later.
-            try { File.AppendAllText(startupLog, "[TRACE] Step 7: Starting MobilePortal\n"); _mobilePortal.Start(); File.AppendAllText(startupLog, "[TRACE] Step 7b: MobilePortal started successfully\n"); } catch (Exception ex) { File.AppendAllText(startupLog, "[TRACE] Step 7 ERROR: " + ex.ToString() + "\n"); }
+            try { File.AppendAllText(startupLog, "[TRACE] Step 7: Starting MobilePortal\n"); } catch { }
+            try { _mobilePortal.Start(); File.AppendAllText(startupLog, "[TRACE] Step 7b: MobilePortal started successfully\n"); } catch (Exception ex) { try { File.AppendAllText(startupLog, "[TRACE] Step 7 ERROR: " + ex.ToString() + "\n"); } catch { } }
 
             try
             {

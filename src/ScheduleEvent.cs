@@ -217,7 +217,7 @@ namespace SchoolBellSystem
         public string BellSequence { get; set; } // e.g. "None" (No bell), "DoubleBellBefore" (2 bells before), "DoubleBellAfter" (2 bells after), "DoubleBeforeAndAfter" (2 bells before & after)
         public double DelaySeconds { get; set; } // Delay between bell and audio (e.g. 3.0 seconds)
         public string Icon { get; set; } // Emoji symbol
-        public int ActionRepeatCount { get; set; } // Number of plays of the audio; 0 plays it once
+        public int ActionRepeatCount { get; set; } // Number of repeats after the first play; 0 plays it once
         public double Volume { get; set; } // Fraction of the master volume (1.0 = master)
 
         public CustomAction()
