@@ -365,8 +365,7 @@ namespace SchoolBellSystem
 
                 if (reqUrl.StartsWith("/youtube_poll"))
                 {
-                    string cmd = _pendingYouTubeCommand;
-                    _pendingYouTubeCommand = null;
+                    string cmd = Interlocked.Exchange(ref _pendingYouTubeCommand, null);
                     int baseVol = 90;
                     if (GetMasterVolume != null)
                     {
@@ -1029,15 +1028,16 @@ namespace SchoolBellSystem
                         try { fileName = Uri.UnescapeDataString(fileName); } catch { }
                         fileName = Path.GetFileName(fileName);
                         string path = Path.Combine(_standbyDir, fileName);
+                        bool deleteFailed = false;
                         if (File.Exists(path) && IsStandbyMediaFile(path))
                         {
-                            try { File.Delete(path); } catch { }
-                            if (LogMessage != null) LogMessage("🗑️ Deleted standby backdrop media: " + fileName);
+                            try { File.Delete(path); } catch { deleteFailed = true; }
+                            if (!deleteFailed && LogMessage != null) LogMessage("🗑️ Deleted standby backdrop media: " + fileName);
                         }
 
                         lock (_standbyLock)
                         {
-                            if (string.Equals(_standbyConfig.ActiveFile, fileName, StringComparison.OrdinalIgnoreCase))
+                            if (!deleteFailed && string.Equals(_standbyConfig.ActiveFile, fileName, StringComparison.OrdinalIgnoreCase))
                             {
                                 _standbyConfig.ActiveFile = "";
                                 if (_standbyConfig.Mode == "image" || _standbyConfig.Mode == "video") _standbyConfig.Mode = "default";
@@ -1250,6 +1250,7 @@ namespace SchoolBellSystem
                 if (reqUrl.StartsWith("/delete_shared_media"))
                 {
                     string fileName = null;
+                    bool deleteFailed = false;
                     int q = reqUrl.IndexOf('?');
                     if (q != -1)
                     {
@@ -1273,12 +1274,12 @@ namespace SchoolBellSystem
                         string targetPath = Path.Combine(_uploadDir, fileName);
                         if (File.Exists(targetPath))
                         {
-                            try { File.Delete(targetPath); } catch { }
-                            if (string.Equals(_currentMediaPath, targetPath, StringComparison.OrdinalIgnoreCase)) _currentMediaPath = null;
-                            if (LogMessage != null) LogMessage("🗑️ Deleted saved media from PC: " + fileName);
+                            try { File.Delete(targetPath); } catch { deleteFailed = true; }
+                            if (!deleteFailed && string.Equals(_currentMediaPath, targetPath, StringComparison.OrdinalIgnoreCase)) _currentMediaPath = null;
+                            if (!deleteFailed && LogMessage != null) LogMessage("🗑️ Deleted saved media from PC: " + fileName);
                         }
                     }
-                    SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"success\":true}"));
+                    SendHttpResponse(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(deleteFailed ? "{\"success\":false,\"error\":\"File in use\"}" : "{\"success\":true}"));
                     return;
                 }
 
@@ -1652,7 +1653,7 @@ namespace SchoolBellSystem
                             {
                                 uploadFilename = SaveMultipartFile(stream, headerMs, headerEnd + 4, clen, boundary, null);
                                 // Auto-detect if uploaded file is a microphone recording
-                                if (uploadFilename != null && Path.GetFileName(uploadFilename).IndexOf("mic_", StringComparison.OrdinalIgnoreCase) != -1)
+                                if (uploadFilename != null && Path.GetFileName(uploadFilename).IndexOf("mic_announcement", StringComparison.OrdinalIgnoreCase) != -1)
                                 {
                                     isMicBroadcast = true;
                                 }

@@ -596,6 +596,7 @@ namespace SchoolBellSystem
           events: {
             onReady: function(ev) {
               ytReady = true;
+              if (pendingYt && pendingYt.id !== id) { loadYt(pendingYt.id, pendingYt.pos, pendingYt.playing); return; }
               try {
                 if (isMuted) ev.target.mute(); else ev.target.unMute();
                 applyDisplayCaptions(ytCaptionsEnabled);

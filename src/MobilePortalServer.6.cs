@@ -1123,7 +1123,7 @@ namespace SchoolBellSystem
       setVuMeterLevel(Math.min(1.0, rms * 5.0 * gain));
 
       const ratio = inputRate / targetRate;
-      const outLen = Math.max(1, Math.floor((floatSamples.length - liveResamplePhase) / ratio));
+      const outLen = Math.max(1, Math.ceil((floatSamples.length - liveResamplePhase) / ratio));
       const out = new Int16Array(outLen);
       const gated = (useNoiseGate && rms < 0.012);
 
@@ -1351,6 +1351,7 @@ namespace SchoolBellSystem
       liveTransport = 'none';
       liveHttpSid = 0;
       liveResamplePhase = 0;
+      liveAudioCtx = gestureAudioCtx;
 
       const busyBanner = document.getElementById('liveMicBusyBanner');
       if (busyBanner) busyBanner.style.display = 'none';
@@ -1806,11 +1807,12 @@ namespace SchoolBellSystem
       }
       const btnRec = document.getElementById('btnRecordBackup');
       if (!isRecording) {
-        startRecording();
-        if (btnRec) {
-          btnRec.innerText = '⏹ Finish & Send';
-          btnRec.className = 'btn btn-rose';
-        }
+        startRecording().then(() => {
+          if (btnRec && isRecording) {
+            btnRec.innerText = '⏹ Finish & Send';
+            btnRec.className = 'btn btn-rose';
+          }
+        });
       } else {
         if (btnRec) {
           btnRec.innerText = '🎙️ Record & Send';
@@ -1885,7 +1887,8 @@ namespace SchoolBellSystem
       })
         .then(r => r.json())
         .then(data => {
-          showAlert('🗑️ File deleted from PC storage.', true);
+          if (data && data.success === false) showAlert('❌ File could not be deleted: it is in use on the PC.', false);
+          else showAlert('🗑️ File deleted from PC storage.', true);
           loadSavedMedia();
         })
         .catch(() => {
@@ -2056,6 +2059,7 @@ namespace SchoolBellSystem
             serverHttpsAvailable = data.httpsAvailable;
           }
           updateSystemAlertsUI(data);
+          configureMicModeUI();
           if (data && typeof data.liveMicActive === 'boolean') {
             updateRemoteLiveMicStatus(data.liveMicActive);
           }
@@ -2065,7 +2069,6 @@ namespace SchoolBellSystem
           if (data && typeof data.bgDucked === 'boolean') {
             updateDuckIndicatorPills(data.bgDucked);
           }
-          configureMicModeUI();
           if (data && data.repeatMode) {
             updateRepeatModeUI(data.repeatMode);
           }

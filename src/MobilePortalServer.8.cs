@@ -55,9 +55,9 @@ namespace SchoolBellSystem
         private string SaveMultipartFile(Stream stream, MemoryStream initialMs, int bodyStart, int totalContentLen, string boundary, string targetDir)
         {
             // Create a temporary file stream to write streaming upload incremently
+            string tempRawPath = Path.Combine(_uploadDir, "upload_" + DateTime.Now.Ticks + ".tmp");
             try
             {
-                string tempRawPath = Path.Combine(_uploadDir, "upload_" + DateTime.Now.Ticks + ".tmp");
                 using (FileStream rawFs = new FileStream(tempRawPath, FileMode.Create, FileAccess.Write))
                 {
                     // 1. Write any body bytes already read in initialMs
@@ -84,7 +84,12 @@ namespace SchoolBellSystem
                 // Now parse this streaming file to extract the upload
                 return ExtractFileFromMultipart(tempRawPath, boundary, targetDir);
             }
-            catch { return null; }
+            catch
+            {
+                // A failed read leaves no staging file behind in the shared media folder.
+                try { File.Delete(tempRawPath); } catch { }
+                return null;
+            }
         }
 
         private string ExtractFileFromMultipart(string rawPath, string boundary, string targetDir)

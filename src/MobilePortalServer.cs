@@ -384,12 +384,13 @@ namespace SchoolBellSystem
         {
             if (string.IsNullOrEmpty(s)) return "";
             // Minimal entity decode
-            return s.Replace("&amp;", "&")
-                    .Replace("&lt;", "<")
+            // "&amp;" goes last, so "&amp;lt;" stays "&lt;" instead of being decoded twice.
+            return s.Replace("&lt;", "<")
                     .Replace("&gt;", ">")
                     .Replace("&quot;", "\"")
                     .Replace("&#39;", "'")
                     .Replace("&apos;", "'")
+                    .Replace("&amp;", "&")
                     .Trim();
         }
     }

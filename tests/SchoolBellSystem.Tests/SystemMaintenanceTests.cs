@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SchoolBellSystem.Tests
@@ -24,6 +26,9 @@ namespace SchoolBellSystem.Tests
             File.WriteAllText(path, "x");
             return path;
         }
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string linkPath);
 
         [Fact]
         public void OfflineMediaCache_DeletesOnlyStaleUploadStagingFiles()
@@ -72,7 +77,7 @@ namespace SchoolBellSystem.Tests
         }
 
         [Fact]
-        public void StorageAndRamCleanup_DeletesStaleTempFiles_AndKeepsBrowserProfilesOnAutoRuns()
+        public void StorageAndRamCleanup_DeletesStaleTempFiles_AndKeepsBrowserProfilesAndLinkedFoldersOnAutoRuns()
         {
             // Under Mono the Windows folders (Temp, Logs\CBS, Minidump...) resolve against the
             // working directory, so it is pointed at a scratch folder.
@@ -82,6 +87,11 @@ namespace SchoolBellSystem.Tests
             string staleTemp = Stale(Path.Combine(folder, "old.tmp"));
             string freshTemp = Fresh(Path.Combine(folder, "new.tmp"));
             string staleEdge = Stale(Path.Combine(edgeProfile, "Cookies"));
+            // A link in the temp folder to a folder outside it.
+            string outside = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LinkTarget_" + Guid.NewGuid().ToString("N"))).FullName;
+            string staleOutside = Stale(Path.Combine(outside, "report.docx"));
+            string link = Path.Combine(folder, "linked");
+            Assert.Equal(0, symlink(outside, link));
             try
             {
                 Directory.SetCurrentDirectory(folder);
@@ -91,12 +101,42 @@ namespace SchoolBellSystem.Tests
                 Assert.False(File.Exists(staleTemp));
                 Assert.True(File.Exists(freshTemp));
                 Assert.True(File.Exists(staleEdge));
+                Assert.True(File.Exists(staleOutside));
             }
             finally
             {
                 Directory.SetCurrentDirectory(oldCwd);
                 Directory.Delete(edgeProfile, true);
+                File.Delete(link);
+                Directory.Delete(outside, true);
             }
+        }
+
+        [Fact]
+        public void PcSummary_NamesWindows11ByItsBuild()
+        {
+            // LocalMachine is Mono's registry under the scratch folder (MONO_REGISTRY_PATH in the
+            // run settings).
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            {
+                key.SetValue("ProductName", "Windows 10 Pro");
+                key.SetValue("DisplayVersion", "23H2");
+                key.SetValue("CurrentBuildNumber", "22631");
+                Assert.Contains("Windows 11 Pro 23H2", HardwareInfoHelper.GetInstalledPcSummary());
+
+                key.SetValue("CurrentBuildNumber", "19045");
+                Assert.Contains("Windows 10 Pro 23H2", HardwareInfoHelper.GetInstalledPcSummary());
+            }
+        }
+
+        [Fact]
+        public void AudioHealth_WhenTheDeviceQueryFails_WarnsInsteadOfReportingHealthy()
+        {
+            // Core Audio is absent under Mono, so the query fails.
+            AudioHealthStatus health = AudioHealthHelper.CheckAudioHealth();
+
+            Assert.False(health.IsHealthy);
+            Assert.StartsWith("Audio output status could not be read", health.WarningMessage);
         }
     }
 }
