@@ -220,9 +220,9 @@ namespace SchoolBellSystem
                         {
                             for (int dc = -2; dc <= 2; dc++)
                             {
-                                bool isCenter = (Math.Abs(dr) == 2 || Math.Abs(dc) == 2);
+                                bool isEdge = (Math.Abs(dr) == 2 || Math.Abs(dc) == 2);
                                 bool centerDot = (dr == 0 && dc == 0);
-                                modules[r + dr, c + dc] = (isCenter || centerDot) ? true : false;
+                                modules[r + dr, c + dc] = isEdge || centerDot;
                             }
                         }
                     }
