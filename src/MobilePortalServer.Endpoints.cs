@@ -1204,8 +1204,7 @@ namespace SchoolBellSystem
                         }
                     }
                     json.Append("]");
-                    byte[] out1 = Encoding.UTF8.GetBytes(json.ToString());
-                    SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", out1);
+                    SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json.ToString()));
                     return;
                 }
 
@@ -1671,8 +1670,8 @@ namespace SchoolBellSystem
                             }
                             string savedName = (isMicBroadcast ? "mic_announcement_" : "phone_media_") + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ext;
                             uploadFilename = Path.Combine(_uploadDir, savedName);
-                            byte[] bodyStart = ReadRemainingBody(stream, headerMs, headerEnd + 4, clen);
-                            File.WriteAllBytes(uploadFilename, bodyStart);
+                            byte[] body = ReadRemainingBody(stream, headerMs, headerEnd + 4, clen);
+                            File.WriteAllBytes(uploadFilename, body);
                         }
 
                         if (uploadFilename != null)
