@@ -69,7 +69,7 @@ namespace SchoolBellSystem
                     catch { }
                 }
 
-                // 2.5 Extend read timeout to 60s for active uploads and microphone streams
+                // Extend read timeout to 60s for active uploads and microphone streams
                 if (reqMethod == "POST" && (reqUrl.StartsWith("/upload") || reqUrl.StartsWith("/mic_broadcast") || reqUrl.StartsWith("/standby_upload") || reqUrl.StartsWith("/presentation_upload")))
                 {
                     try { stream.ReadTimeout = 60000; } catch { }
@@ -804,7 +804,7 @@ namespace SchoolBellSystem
                     return;
                 }
 
-                // 3B. PRESENTATION DECK ENDPOINTS
+                // PRESENTATION DECK ENDPOINTS
 
                 if ((reqMethod == "GET" || reqMethod == "HEAD") && reqUrl.StartsWith("/presentation_file"))
                 {
@@ -1053,7 +1053,7 @@ namespace SchoolBellSystem
                     return;
                 }
 
-                // 3C. SHARED MEDIA ARCHIVE REPLAY ENDPOINT
+                // SHARED MEDIA ARCHIVE REPLAY ENDPOINT
                 if ((reqMethod == "GET" || reqMethod == "HEAD") && reqUrl.StartsWith("/media_stream"))
                 {
                     string fileName = null;
