@@ -396,28 +396,28 @@ namespace SchoolBellSystem
             errMsg = "";
 
             // Try 1: PowerPoint COM automation exporting PNG slide images
-            object papp = null;
-            object ppres = null;
-            object ppres2 = null;
+            object pptApp = null;
+            object presentations = null;
+            object presentation = null;
             try
             {
                 Type pptType = Type.GetTypeFromProgID("PowerPoint.Application");
                 if (pptType != null)
                 {
-                    papp = Activator.CreateInstance(pptType);
-                    ppres = pptType.InvokeMember("Presentations", System.Reflection.BindingFlags.GetProperty, null, papp, null);
+                    pptApp = Activator.CreateInstance(pptType);
+                    presentations = pptType.InvokeMember("Presentations", System.Reflection.BindingFlags.GetProperty, null, pptApp, null);
                     
                     // Open(FileName, ReadOnly:=msoTrue, Untitled:=msoFalse, WithWindow:=msoFalse)
-                    ppres2 = ppres.GetType().InvokeMember("Open", System.Reflection.BindingFlags.InvokeMethod, null, ppres, new object[] { pptPath, -1, 0, 0 });
+                    presentation = presentations.GetType().InvokeMember("Open", System.Reflection.BindingFlags.InvokeMethod, null, presentations, new object[] { pptPath, -1, 0, 0 });
                     
                     // Export(Path, FilterName, ScaleWidth, ScaleHeight) to extract slides at 1080p
-                    ppres2.GetType().InvokeMember("Export", System.Reflection.BindingFlags.InvokeMethod, null, ppres2, new object[] { deckDir, "PNG", 1920, 1080 });
+                    presentation.GetType().InvokeMember("Export", System.Reflection.BindingFlags.InvokeMethod, null, presentation, new object[] { deckDir, "PNG", 1920, 1080 });
 
                     // Cleanup COM safely
-                    try { ppres2.GetType().InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, ppres2, null); } catch { }
+                    try { presentation.GetType().InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, presentation, null); } catch { }
                     // Close and Quit run before the folder is listed, and their failures are
                     // ignored so the exported files are still picked up.
-                    try { pptType.InvokeMember("Quit", System.Reflection.BindingFlags.InvokeMethod, null, papp, null); } catch { }
+                    try { pptType.InvokeMember("Quit", System.Reflection.BindingFlags.InvokeMethod, null, pptApp, null); } catch { }
 
                     var pngFiles = Directory.GetFiles(deckDir, "*.png").Select(f => Path.GetFileName(f)).ToList();
                     // Natural order keeps "Slide10.PNG" after "Slide9.PNG".
@@ -439,9 +439,9 @@ namespace SchoolBellSystem
             {
                 // Released in reverse order of acquisition; each release is guarded so one failure
                 // does not skip the rest.
-                try { if (ppres2 != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ppres2); } catch { }
-                try { if (ppres != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ppres); } catch { }
-                try { if (papp != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(papp); } catch { }
+                try { if (presentation != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(presentation); } catch { }
+                try { if (presentations != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(presentations); } catch { }
+                try { if (pptApp != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(pptApp); } catch { }
             }
 
             // Try 2: Headless LibreOffice soffice conversion to PDF
