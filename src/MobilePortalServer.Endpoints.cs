@@ -69,7 +69,7 @@ namespace SchoolBellSystem
                     catch { }
                 }
 
-                // 2.5 Extend read timeout to 60s for active uploads and microphone streams
+                // Extend read timeout to 60s for active uploads and microphone streams
                 if (reqMethod == "POST" && (reqUrl.StartsWith("/upload") || reqUrl.StartsWith("/mic_broadcast") || reqUrl.StartsWith("/standby_upload") || reqUrl.StartsWith("/presentation_upload")))
                 {
                     try { stream.ReadTimeout = 60000; } catch { }
@@ -804,7 +804,7 @@ namespace SchoolBellSystem
                     return;
                 }
 
-                // 3B. PRESENTATION DECK ENDPOINTS
+                // PRESENTATION DECK ENDPOINTS
 
                 if ((reqMethod == "GET" || reqMethod == "HEAD") && reqUrl.StartsWith("/presentation_file"))
                 {
@@ -1053,7 +1053,7 @@ namespace SchoolBellSystem
                     return;
                 }
 
-                // 3C. SHARED MEDIA ARCHIVE REPLAY ENDPOINT
+                // SHARED MEDIA ARCHIVE REPLAY ENDPOINT
                 if ((reqMethod == "GET" || reqMethod == "HEAD") && reqUrl.StartsWith("/media_stream"))
                 {
                     string fileName = null;
@@ -1204,8 +1204,7 @@ namespace SchoolBellSystem
                         }
                     }
                     json.Append("]");
-                    byte[] out1 = Encoding.UTF8.GetBytes(json.ToString());
-                    SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", out1);
+                    SendHttpResponse(stream, "200 OK", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json.ToString()));
                     return;
                 }
 
@@ -1671,8 +1670,8 @@ namespace SchoolBellSystem
                             }
                             string savedName = (isMicBroadcast ? "mic_announcement_" : "phone_media_") + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ext;
                             uploadFilename = Path.Combine(_uploadDir, savedName);
-                            byte[] bodyStart = ReadRemainingBody(stream, headerMs, headerEnd + 4, clen);
-                            File.WriteAllBytes(uploadFilename, bodyStart);
+                            byte[] body = ReadRemainingBody(stream, headerMs, headerEnd + 4, clen);
+                            File.WriteAllBytes(uploadFilename, body);
                         }
 
                         if (uploadFilename != null)
