@@ -37,7 +37,7 @@ namespace SchoolBellSystem
         [STAThread]
         public static void Main(string[] args)
         {
-            // 0. Force consistent WorkingDirectory for HKCU autorun / scheduled task site resolution
+            // Force consistent WorkingDirectory for HKCU autorun / scheduled task site resolution
             try
             {
                 // Autorun entries and scheduled tasks may start the process in another folder.
@@ -47,7 +47,7 @@ namespace SchoolBellSystem
             }
             catch { }
 
-            // 0. Enforce Single-Instance Kiosk Guard (prevent duplicate instances / intro loops)
+            // Enforce Single-Instance Kiosk Guard (prevent duplicate instances / intro loops)
             bool isOnlyInstance = false;
             try
             {
@@ -71,7 +71,7 @@ namespace SchoolBellSystem
             }
             catch { }
 
-            // 1. Kiosk Reliability: perform secondary process-name check when the Mutex is already owned
+            // Kiosk Reliability: perform secondary process-name check when the Mutex is already owned
             if (!isOnlyInstance)
             {
                 // A taken mutex alone does not stop startup: another live process with the same
@@ -91,7 +91,7 @@ namespace SchoolBellSystem
                         {
                             // 9 is SW_RESTORE, so a minimized window is restored before it is
                             // brought to the front.
-                            ShowWindow(p.MainWindowHandle, 9); // SW_RESTORE
+                            ShowWindow(p.MainWindowHandle, SW_RESTORE);
                             SetForegroundWindow(p.MainWindowHandle);
                         }
                     }
@@ -132,7 +132,7 @@ namespace SchoolBellSystem
                 }
             }
 
-            // 2. Register global top-level exception handler to catch any silent non-UI crash during initialization
+            // Register global top-level exception handler to catch any silent non-UI crash during initialization
             AppDomain.CurrentDomain.UnhandledException += (sender, eArgs) =>
             {
                 try
@@ -147,7 +147,7 @@ namespace SchoolBellSystem
                 catch { }
             };
 
-            // 0. Intercept --diag/--check/--test BEFORE any WPF UI initialization to guarantee clean console output and exit
+            // Intercept --diag/--check/--test BEFORE any WPF UI initialization to guarantee clean console output and exit
             if (args != null && args.Length > 0)
             {
                 // Only the first argument is examined. It is lowercased and stripped of '-' and
@@ -160,7 +160,7 @@ namespace SchoolBellSystem
                 }
             }
 
-            // 3. Instantiate WPF Application and Register global dispatcher unhandled exception handler
+            // Instantiate WPF Application and Register global dispatcher unhandled exception handler
             var app = new App();
             // Covers exceptions raised on the UI dispatcher once Run has started.
             app.DispatcherUnhandledException += (sender, dArgs) =>
@@ -178,7 +178,7 @@ namespace SchoolBellSystem
                 catch { }
             };
 
-            // 3. Construct standard WPF Mode to automatically show complete UI dashboard window
+            // Construct standard WPF Mode to automatically show complete UI dashboard window
             MainWindow win = null;
             try
             {
