@@ -467,7 +467,7 @@ namespace SchoolBellSystem
                                 {
                                     SetStatus("LAUNCHING", "Launching dynamic YouTube URL in modern browser tab...", Color.FromRgb(245, 158, 11));
 
-                                    // 100% CORE REQUIREMENT: Open the Dynamic URL directly in a modern browser tab, 
+                                    // Open the Dynamic URL directly in a modern browser tab, 
                                     // hide Morning Music player, WPF Window, and all VLC players/controls properly!
                                     OpenRemoteYouTubeOrUrl(normalizedUrl);
 
