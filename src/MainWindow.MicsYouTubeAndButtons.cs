@@ -456,7 +456,7 @@ namespace SchoolBellSystem
 
                         // Set once the ID-based launch succeeds. If that launch throws, or no ID
                         // is found, the URL is opened once through the generic path below.
-                        bool pressAlreadyOnStarted = false;
+                        bool directLaunchStarted = false;
                         if (isYouTube && _mobilePortal != null)
                         {
                             string vid = ExtractYouTubeId(normalizedUrl);
@@ -472,7 +472,7 @@ namespace SchoolBellSystem
                                     OpenRemoteYouTubeOrUrl(normalizedUrl);
 
                                     SetStatus("SYSTEM READY", "Modern browser tab is securely playing YouTube URL and is fully synchronized with phone remote Play/Pause/Stop.", Color.FromRgb(16, 185, 129));
-                                    pressAlreadyOnStarted = true;
+                                    directLaunchStarted = true;
                                 }
                                 catch (Exception directEx)
                                 {
@@ -481,7 +481,7 @@ namespace SchoolBellSystem
                             }
                         }
 
-                        if (!pressAlreadyOnStarted)
+                        if (!directLaunchStarted)
                         {
                             AddLog("📢 Opening requested URL in modern browser tab: " + normalizedUrl);
                             OpenRemoteYouTubeOrUrl(normalizedUrl);
