@@ -102,25 +102,25 @@ namespace SchoolBellSystem
                 {
                     // A YouTube state reported by the portal stops any kiosk window from being
                     // raised over it.
-                    bool standbyActive = (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive());
+                    bool youtubeActive = (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive());
                     bool presActive = (_presentationPdfProcess != null && !_presentationPdfProcess.HasExited);
 
                     // If the presentation window is loaded and no broadcast or video is active, bring it to the front
-                    if (_presentationWindow != null && _presentationWindow.IsLoaded && !standbyActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
+                    if (_presentationWindow != null && _presentationWindow.IsLoaded && !youtubeActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
                     {
                         // The main window loses topmost before the presentation window is raised,
                         // so it cannot stay above it.
                         KioskAndSystemGuardManager.LowerWindowTopmost(this);
                         KioskAndSystemGuardManager.BringWpfWindowToFront(_presentationWindow);
                     }
-                    else if (presActive && !standbyActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
+                    else if (presActive && !youtubeActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
                     {
                         // For a running PDF process only the main window is lowered; this code
                         // raises no window for it.
                         KioskAndSystemGuardManager.LowerWindowTopmost(this);
                     }
                     // If the standby window is loaded and no broadcast or video is active, bring it to the front
-                    else if (_standbyWindow != null && _standbyWindow.IsLoaded && !standbyActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
+                    else if (_standbyWindow != null && _standbyWindow.IsLoaded && !youtubeActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
                     {
                         KioskAndSystemGuardManager.LowerWindowTopmost(this);
                         KioskAndSystemGuardManager.BringWpfWindowToFront(_standbyWindow);
@@ -128,7 +128,7 @@ namespace SchoolBellSystem
                     else
                     {
                         // Standard foreground enforcement
-                        KioskAndSystemGuardManager.EnforceHeadlessForegroundGuard(this, _activeVideoPlayer, _youtubeProcess, false, standbyActive);
+                        KioskAndSystemGuardManager.EnforceHeadlessForegroundGuard(this, _activeVideoPlayer, _youtubeProcess, false, youtubeActive);
                     }
                 }
             }
