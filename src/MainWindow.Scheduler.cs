@@ -36,12 +36,12 @@ namespace SchoolBellSystem
                 // Shutdown waits on any of these: a running event sequence, a looping playlist, an
                 // emergency alert, a loaded video window, or a browser process that has not
                 // exited.
-                bool ytActive = (_isSequenceInProgress) || 
+                bool playbackActive = (_isSequenceInProgress) || 
                                 (_audioManager != null && (_audioManager.IsPlaylistLooping || _audioManager.IsEmergencyAlertActive)) || 
                                 (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded) || 
                                 (_youtubeProcess != null && !_youtubeProcess.HasExited);
 
-                if (ytActive)
+                if (playbackActive)
                 {
                     // The deadline moves to 5 minutes after this tick and is checked again every
                     // second. This repeats for as long as any listed playback or sequence stays
