@@ -293,7 +293,7 @@ namespace SchoolBellSystem
         /// Sets the status line from what plays now: the video window, then YouTube or the
         /// browser, then shared audio, else idle.
         /// </summary>
-        private void UpdateSectorStatus()
+        private void UpdatePlaybackStatus()
         {
             // IsVisible, not IsLoaded: Loaded comes later through the dispatcher, after Show returns.
             if (_activeVideoPlayer != null && _activeVideoPlayer.IsVisible)

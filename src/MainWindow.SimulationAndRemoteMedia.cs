@@ -451,7 +451,7 @@ namespace SchoolBellSystem
             // and the log.
             Dispatcher.BeginInvoke(() =>
             {
-                UpdateSectorStatus(); // Status indicator refresh
+                UpdatePlaybackStatus(); // Status indicator refresh
                 
                 if (_mobilePortal == null) return;
 
@@ -537,7 +537,7 @@ namespace SchoolBellSystem
                     AddLog($"Media uploaded to shared library. Activate SHARE ALL MEDIA or auto-play is disabled to play now.");
                 }
                 
-                UpdateSectorStatus();
+                UpdatePlaybackStatus();
             });
         }
 
@@ -1094,7 +1094,7 @@ namespace SchoolBellSystem
                         });
                     }
                     _audioManager.StopAll();
-                    UpdateSectorStatus();
+                    UpdatePlaybackStatus();
                     return;
                 }
 
@@ -1166,7 +1166,7 @@ namespace SchoolBellSystem
                             break;
                     }
                 }
-                UpdateSectorStatus();
+                UpdatePlaybackStatus();
             });
         }
 
