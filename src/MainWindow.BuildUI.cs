@@ -136,7 +136,7 @@ namespace SchoolBellSystem
             _chkAutorun = CreateSettingCheckBox("Start with Windows", _config.AutoStartWithWindows || StartupManager.IsStartupEnabled(), AutorunCheckbox_Check, AutorunCheckbox_Uncheck);
             _chkPreventSleep = CreateSettingCheckBox("Keep PC awake (no sleep)", _config.PreventSleep, SleepCheckbox_Check, SleepCheckbox_Uncheck);
             _chkAutoClean = CreateSettingCheckBox("Auto clean storage & RAM (every 30 min)", _config.AutoCleanStorageAndRam, AutoCleanCheckbox_Check, AutoCleanCheckbox_Uncheck);
-            _chkDisableWinUpdates = CreateSettingCheckBox("Stop Windows Updates & cache", _config.DisableWindowsUpdatesAndCache, BtnHardenSystem_Click, BtnRestoreDefaults_Click);
+            _chkDisableWinUpdates = CreateSettingCheckBox("Stop Windows Updates & cache", _config.DisableWindowsUpdatesAndCache, BtnHardenSystem_Click, BtnAllowWindowsUpdates_Click);
             _chkSuppressPopups = CreateSettingCheckBox("Block Windows popups & notifications", _config.SuppressPopupsAndNotifications, BtnBlockPopup_Click, BtnAllowPopup_Click);
             _chkHeadlessKioskGuard = CreateSettingCheckBox("Headless monitor guard (keep on top)", _config.HeadlessKioskWindowGuard, BtnEnableHeadless_Click, BtnDisableHeadless_Click);
             _chkAutoShutdown = CreateSettingCheckBox("Auto-shutdown after dismissal", _config.AutoShutdownAfterDismissal, BtnEnableAutoShutdown_Click, DisableScheduledShutdown_Click);
@@ -170,7 +170,7 @@ namespace SchoolBellSystem
                 CreateModernButton("📅 Holiday Calendar", Color.FromRgb(71, 85, 105), BtnHolidayCalendar_Click),
                 CreateModernButton("💾 Backup / Restore", Color.FromRgb(71, 85, 105), BtnOpenBackup_Click),
                 CreateModernButton("📂 Audio Folder", Color.FromRgb(71, 85, 105), OpenAudioFolder_Click),
-                CreateModernButton("📂 Mode Audio Folder", Color.FromRgb(71, 85, 105), BtnOpenBellFolder_Click),
+                CreateModernButton("📂 Mode Audio Folder", Color.FromRgb(71, 85, 105), BtnOpenModeAudioFolder_Click),
                 CreateModernButton("📝 Config File", Color.FromRgb(71, 85, 105), OpenConfigFile_Click),
                 CreateModernButton("❓ Help Guide", Color.FromRgb(71, 85, 105), BtnOpenHelp_Click),
                 CreateModernButton("🖥️ Clean Screen", Color.FromRgb(71, 85, 105), BtnCleanScreen_Click),

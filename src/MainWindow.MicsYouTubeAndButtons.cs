@@ -830,7 +830,7 @@ namespace SchoolBellSystem
         private void BtnOpenHoliday_Click(object sender, RoutedEventArgs e) { OpenHolidayCalendarDialog(); }
         private void BtnResumeScheduled_Click(object sender, RoutedEventArgs e) { ResumeFromHolidayToday(); }
         private void BtnCancelShutdown_Click(object sender, RoutedEventArgs e) { CancelScheduledShutdown("Desktop"); }
-        private void BtnOpenBellFolder_Click(object sender, RoutedEventArgs e) {
+        private void BtnOpenModeAudioFolder_Click(object sender, RoutedEventArgs e) {
             string modeFolder = _config.GetActiveModeAudioFolderName();
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audio", modeFolder);
             // Created if missing, so Explorer always opens an existing folder.
@@ -1008,7 +1008,7 @@ namespace SchoolBellSystem
             TriggerManualSystemCleanup(false);
         }
 
-        private void BtnRestoreDefaults_Click(object sender, RoutedEventArgs e) {
+        private void BtnAllowWindowsUpdates_Click(object sender, RoutedEventArgs e) {
             _config.DisableWindowsUpdatesAndCache = false;
             _config.Save();
             KioskAndSystemGuardManager.ApplyWindowsUpdateBlock(false, msg => AddLog(msg));
