@@ -875,7 +875,6 @@ namespace SchoolBellSystem
             var videos = _audioManager.GetMorningVideos();
             if (videos != null && videos.Count > 0)
             {
-                string vRoutineName = ev != null ? ev.Title : "Morning Video Presentation";
                 Color vAccent = ev != null ? ev.GetAccentColor() : Color.FromRgb(14, 165, 233);
 
                 SetStatus("PLAYING MORNING VIDEO (FULL SCREEN)", $"{videos.Count} video(s) playing: {System.IO.Path.GetFileName(videos[0])}", vAccent);
