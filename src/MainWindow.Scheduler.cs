@@ -776,9 +776,9 @@ namespace SchoolBellSystem
         /// Rings the post-audio bells of the sequence, then reports the event title, not the
         /// action name, as finished.
         /// </summary>
-        private void FinishCustomAction(CustomAction act, string displayName)
+        private void FinishCustomAction(CustomAction act, string eventTitle)
         {
-            Action complete = () => CompleteCurrentScheduledEvent(displayName);
+            Action complete = () => CompleteCurrentScheduledEvent(eventTitle);
             if (act.BellSequence == "BellAfter") _audioManager.RingBellOnce(complete);
             else if (act.BellSequence == "DoubleBellAfter" || act.BellSequence == "DoubleBeforeAndAfter") _audioManager.RingBellTwice(complete);
             else if (act.BellSequence == "TripleBellAfter") _audioManager.RingBellTriple(complete);
