@@ -36,12 +36,12 @@ namespace SchoolBellSystem
                 // Shutdown waits on any of these: a running event sequence, a looping playlist, an
                 // emergency alert, a loaded video window, or a browser process that has not
                 // exited.
-                bool ytActive = (_isSequenceInProgress) || 
+                bool playbackActive = (_isSequenceInProgress) || 
                                 (_audioManager != null && (_audioManager.IsPlaylistLooping || _audioManager.IsEmergencyAlertActive)) || 
                                 (_activeVideoPlayer != null && _activeVideoPlayer.IsLoaded) || 
                                 (_youtubeProcess != null && !_youtubeProcess.HasExited);
 
-                if (ytActive)
+                if (playbackActive)
                 {
                     // The deadline moves to 5 minutes after this tick and is checked again every
                     // second. This repeats for as long as any listed playback or sequence stays
@@ -102,25 +102,25 @@ namespace SchoolBellSystem
                 {
                     // A YouTube state reported by the portal stops any kiosk window from being
                     // raised over it.
-                    bool standbyActive = (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive());
+                    bool youtubeActive = (_mobilePortal != null && _mobilePortal.IsYouTubeStateActive());
                     bool presActive = (_presentationPdfProcess != null && !_presentationPdfProcess.HasExited);
 
                     // If the presentation window is loaded and no broadcast or video is active, bring it to the front
-                    if (_presentationWindow != null && _presentationWindow.IsLoaded && !standbyActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
+                    if (_presentationWindow != null && _presentationWindow.IsLoaded && !youtubeActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
                     {
                         // The main window loses topmost before the presentation window is raised,
                         // so it cannot stay above it.
                         KioskAndSystemGuardManager.LowerWindowTopmost(this);
                         KioskAndSystemGuardManager.BringWpfWindowToFront(_presentationWindow);
                     }
-                    else if (presActive && !standbyActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
+                    else if (presActive && !youtubeActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
                     {
                         // For a running PDF process only the main window is lowered; this code
                         // raises no window for it.
                         KioskAndSystemGuardManager.LowerWindowTopmost(this);
                     }
                     // If the standby window is loaded and no broadcast or video is active, bring it to the front
-                    else if (_standbyWindow != null && _standbyWindow.IsLoaded && !standbyActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
+                    else if (_standbyWindow != null && _standbyWindow.IsLoaded && !youtubeActive && (_activeVideoPlayer == null || !_activeVideoPlayer.IsLoaded))
                     {
                         KioskAndSystemGuardManager.LowerWindowTopmost(this);
                         KioskAndSystemGuardManager.BringWpfWindowToFront(_standbyWindow);
@@ -128,7 +128,7 @@ namespace SchoolBellSystem
                     else
                     {
                         // Standard foreground enforcement
-                        KioskAndSystemGuardManager.EnforceHeadlessForegroundGuard(this, _activeVideoPlayer, _youtubeProcess, false, standbyActive);
+                        KioskAndSystemGuardManager.EnforceHeadlessForegroundGuard(this, _activeVideoPlayer, _youtubeProcess, false, youtubeActive);
                     }
                 }
             }
@@ -776,9 +776,9 @@ namespace SchoolBellSystem
         /// Rings the post-audio bells of the sequence, then reports the event title, not the
         /// action name, as finished.
         /// </summary>
-        private void FinishCustomAction(CustomAction act, string displayName)
+        private void FinishCustomAction(CustomAction act, string eventTitle)
         {
-            Action complete = () => CompleteCurrentScheduledEvent(displayName);
+            Action complete = () => CompleteCurrentScheduledEvent(eventTitle);
             if (act.BellSequence == "BellAfter") _audioManager.RingBellOnce(complete);
             else if (act.BellSequence == "DoubleBellAfter" || act.BellSequence == "DoubleBeforeAndAfter") _audioManager.RingBellTwice(complete);
             else if (act.BellSequence == "TripleBellAfter") _audioManager.RingBellTriple(complete);
@@ -875,7 +875,6 @@ namespace SchoolBellSystem
             var videos = _audioManager.GetMorningVideos();
             if (videos != null && videos.Count > 0)
             {
-                string vRoutineName = ev != null ? ev.Title : "Morning Video Presentation";
                 Color vAccent = ev != null ? ev.GetAccentColor() : Color.FromRgb(14, 165, 233);
 
                 SetStatus("PLAYING MORNING VIDEO (FULL SCREEN)", $"{videos.Count} video(s) playing: {System.IO.Path.GetFileName(videos[0])}", vAccent);

@@ -456,7 +456,7 @@ namespace SchoolBellSystem
 
                         // Set once the ID-based launch succeeds. If that launch throws, or no ID
                         // is found, the URL is opened once through the generic path below.
-                        bool pressAlreadyOnStarted = false;
+                        bool directLaunchStarted = false;
                         if (isYouTube && _mobilePortal != null)
                         {
                             string vid = ExtractYouTubeId(normalizedUrl);
@@ -467,12 +467,12 @@ namespace SchoolBellSystem
                                 {
                                     SetStatus("LAUNCHING", "Launching dynamic YouTube URL in modern browser tab...", Color.FromRgb(245, 158, 11));
 
-                                    // 100% CORE REQUIREMENT: Open the Dynamic URL directly in a modern browser tab, 
+                                    // Open the Dynamic URL directly in a modern browser tab, 
                                     // hide Morning Music player, WPF Window, and all VLC players/controls properly!
                                     OpenRemoteYouTubeOrUrl(normalizedUrl);
 
                                     SetStatus("SYSTEM READY", "Modern browser tab is securely playing YouTube URL and is fully synchronized with phone remote Play/Pause/Stop.", Color.FromRgb(16, 185, 129));
-                                    pressAlreadyOnStarted = true;
+                                    directLaunchStarted = true;
                                 }
                                 catch (Exception directEx)
                                 {
@@ -481,7 +481,7 @@ namespace SchoolBellSystem
                             }
                         }
 
-                        if (!pressAlreadyOnStarted)
+                        if (!directLaunchStarted)
                         {
                             AddLog("📢 Opening requested URL in modern browser tab: " + normalizedUrl);
                             OpenRemoteYouTubeOrUrl(normalizedUrl);
@@ -830,7 +830,7 @@ namespace SchoolBellSystem
         private void BtnOpenHoliday_Click(object sender, RoutedEventArgs e) { OpenHolidayCalendarDialog(); }
         private void BtnResumeScheduled_Click(object sender, RoutedEventArgs e) { ResumeFromHolidayToday(); }
         private void BtnCancelShutdown_Click(object sender, RoutedEventArgs e) { CancelScheduledShutdown("Desktop"); }
-        private void BtnOpenBellFolder_Click(object sender, RoutedEventArgs e) {
+        private void BtnOpenModeAudioFolder_Click(object sender, RoutedEventArgs e) {
             string modeFolder = _config.GetActiveModeAudioFolderName();
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audio", modeFolder);
             // Created if missing, so Explorer always opens an existing folder.
@@ -1008,7 +1008,7 @@ namespace SchoolBellSystem
             TriggerManualSystemCleanup(false);
         }
 
-        private void BtnRestoreDefaults_Click(object sender, RoutedEventArgs e) {
+        private void BtnAllowWindowsUpdates_Click(object sender, RoutedEventArgs e) {
             _config.DisableWindowsUpdatesAndCache = false;
             _config.Save();
             KioskAndSystemGuardManager.ApplyWindowsUpdateBlock(false, msg => AddLog(msg));
