@@ -274,7 +274,7 @@ namespace SchoolBellSystem
                     nChannels = 1,
                     nSamplesPerSec = 22050,
                     wBitsPerSample = 16,
-                    nBlockAlign = (ushort)(1 * (16 / 8)),
+                    nBlockAlign = 1 * (16 / 8),
                     nAvgBytesPerSec = 22050 * 1 * (16 / 8),
                     cbSize = 0
                 };
@@ -513,8 +513,7 @@ namespace SchoolBellSystem
             double gatedRms = baseRms * Math.Max(0.5, g);
             // The meter reads raw RMS times 5 times gain, capped at 100, e.g. RMS 0.1 at gain 1.2
             // gives 60; it saturates once RMS * gain reaches 0.2.
-            int vuTarget = (int)Math.Round(Math.Min(1.0, baseRms * 5.0 * g) * 100.0);
-            _lastVuLevel = vuTarget;
+            _lastVuLevel = (int)Math.Round(Math.Min(1.0, baseRms * 5.0 * g) * 100.0);
 
             // ── Adaptive speech detection ──
             // Requires 3 consecutive loud chunks (≈70 ms @ 23 ms/chunk) to suppress spurious background-noise spikes.
