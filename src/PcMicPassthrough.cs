@@ -510,14 +510,14 @@ namespace SchoolBellSystem
             // Gain is weighted but never below 0.5, so a very low gain setting still lets speech
             // be detected at half strength. With gain 1.2 and the medium threshold of 0.032, a raw
             // RMS of about 0.0267 is enough.
-            double gatedRms = baseRms * Math.Max(0.5, g);
+            double speechRms = baseRms * Math.Max(0.5, g);
             // The meter reads raw RMS times 5 times gain, capped at 100, e.g. RMS 0.1 at gain 1.2
             // gives 60; it saturates once RMS * gain reaches 0.2.
             _lastVuLevel = (int)Math.Round(Math.Min(1.0, baseRms * 5.0 * g) * 100.0);
 
             // ── Adaptive speech detection ──
             // Requires 3 consecutive loud chunks (≈70 ms @ 23 ms/chunk) to suppress spurious background-noise spikes.
-            if (gatedRms >= _speechThreshold)
+            if (speechRms >= _speechThreshold)
             {
                 _consecutiveSpeechChunks++;
                 // Three chunks at 512 samples each is about 70 ms of continuous sound before the
