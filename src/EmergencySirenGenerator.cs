@@ -51,7 +51,7 @@ namespace SchoolBellSystem
                 int sampleCount = (int)(sampleRate * durationSec);
                 short[] data = new short[sampleCount];
 
-                double x = 0.0;
+                double phase = 0.0;
                 for (int i = 0; i < sampleCount; i++)
                 {
                     double t = (double)i / sampleRate;
@@ -69,9 +69,9 @@ namespace SchoolBellSystem
 
                     // Phase is accumulated sample by sample. Computing sin(2π·hz·t) with a
                     // changing hz would give phase jumps and the wrong pitch.
-                    x += 2.0 * Math.PI * hz / sampleRate;
+                    phase += 2.0 * Math.PI * hz / sampleRate;
                     // Blend sine with subtle 2nd harmonic overtone
-                    double sample = 0.75 * Math.Sin(x) + 0.25 * Math.Sin(x * 2.0);
+                    double sample = 0.75 * Math.Sin(phase) + 0.25 * Math.Sin(phase * 2.0);
                     // The peak is at most 1.0 × 0.88 × 30000 = 26400, which is inside the short
                     // range, so the cast never wraps.
                     data[i] = (short)(sample * env * 30000);
