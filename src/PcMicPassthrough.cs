@@ -256,7 +256,7 @@ namespace SchoolBellSystem
 
                 _lastError = "";
                 // Any index below -1 is treated as the default mapper.
-                _deviceIndex = deviceIndex < -1 ? -1 : deviceIndex;
+                _deviceIndex = deviceIndex < WAVE_MAPPER ? WAVE_MAPPER : deviceIndex;
                 _gainPercent = Math.Max(0, Math.Min(250, gainPercent));
                 _noiseGateEnabled = noiseGate;
                 _masterVolume = Math.Max(0.0, Math.Min(1.0, masterVolume));
