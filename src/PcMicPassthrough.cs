@@ -226,7 +226,7 @@ namespace SchoolBellSystem
                 if (hWaveOut == IntPtr.Zero) return;
                 // Scale 0..1 onto winmm's 16-bit volume word, e.g. 0.95 * 65535 = 62258.25, which
                 // rounds to 62258 (0xF332).
-                ushort volWord = (ushort)Math.Max(0, Math.Min(65535, (int)Math.Round(vol * 65535.0)));
+                ushort volWord = (ushort)Math.Max(0, Math.Min(ushort.MaxValue, (int)Math.Round(vol * ushort.MaxValue)));
                 // The low word is the left channel and the high word the right, so both get the
                 // same level, e.g. 0xF332F332.
                 uint stereoVol = (uint)volWord | ((uint)volWord << 16);
