@@ -226,7 +226,7 @@ namespace SchoolBellSystem
                 if (hWaveOut == IntPtr.Zero) return;
                 // Scale 0..1 onto winmm's 16-bit volume word, e.g. 0.95 * 65535 = 62258.25, which
                 // rounds to 62258 (0xF332).
-                ushort volWord = (ushort)Math.Max(0, Math.Min(65535, (int)Math.Round(vol * 65535.0)));
+                ushort volWord = (ushort)Math.Max(0, Math.Min(ushort.MaxValue, (int)Math.Round(vol * ushort.MaxValue)));
                 // The low word is the left channel and the high word the right, so both get the
                 // same level, e.g. 0xF332F332.
                 uint stereoVol = (uint)volWord | ((uint)volWord << 16);
@@ -256,7 +256,7 @@ namespace SchoolBellSystem
 
                 _lastError = "";
                 // Any index below -1 is treated as the default mapper.
-                _deviceIndex = deviceIndex < -1 ? -1 : deviceIndex;
+                _deviceIndex = deviceIndex < WAVE_MAPPER ? WAVE_MAPPER : deviceIndex;
                 _gainPercent = Math.Max(0, Math.Min(250, gainPercent));
                 _noiseGateEnabled = noiseGate;
                 _masterVolume = Math.Max(0.0, Math.Min(1.0, masterVolume));
@@ -274,7 +274,7 @@ namespace SchoolBellSystem
                     nChannels = 1,
                     nSamplesPerSec = 22050,
                     wBitsPerSample = 16,
-                    nBlockAlign = (ushort)(1 * (16 / 8)),
+                    nBlockAlign = 1 * (16 / 8),
                     nAvgBytesPerSec = 22050 * 1 * (16 / 8),
                     cbSize = 0
                 };
@@ -510,15 +510,14 @@ namespace SchoolBellSystem
             // Gain is weighted but never below 0.5, so a very low gain setting still lets speech
             // be detected at half strength. With gain 1.2 and the medium threshold of 0.032, a raw
             // RMS of about 0.0267 is enough.
-            double gatedRms = baseRms * Math.Max(0.5, g);
+            double speechRms = baseRms * Math.Max(0.5, g);
             // The meter reads raw RMS times 5 times gain, capped at 100, e.g. RMS 0.1 at gain 1.2
             // gives 60; it saturates once RMS * gain reaches 0.2.
-            int vuTarget = (int)Math.Round(Math.Min(1.0, baseRms * 5.0 * g) * 100.0);
-            _lastVuLevel = vuTarget;
+            _lastVuLevel = (int)Math.Round(Math.Min(1.0, baseRms * 5.0 * g) * 100.0);
 
             // ── Adaptive speech detection ──
             // Requires 3 consecutive loud chunks (≈70 ms @ 23 ms/chunk) to suppress spurious background-noise spikes.
-            if (gatedRms >= _speechThreshold)
+            if (speechRms >= _speechThreshold)
             {
                 _consecutiveSpeechChunks++;
                 // Three chunks at 512 samples each is about 70 ms of continuous sound before the
