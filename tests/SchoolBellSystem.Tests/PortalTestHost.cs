@@ -106,10 +106,10 @@ namespace SchoolBellSystem.Tests
 
         public static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
             return port;
         }
 
@@ -117,9 +117,9 @@ namespace SchoolBellSystem.Tests
         {
             try
             {
-                var l = new TcpListener(IPAddress.Any, port);
-                l.Start();
-                l.Stop();
+                var listener = new TcpListener(IPAddress.Any, port);
+                listener.Start();
+                listener.Stop();
                 return true;
             }
             catch (SocketException) { return false; }
@@ -187,8 +187,8 @@ namespace SchoolBellSystem.Tests
             string text = Encoding.ASCII.GetString(raw);
             int split = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             Headers = split >= 0 ? text.Substring(0, split) : text;
-            int s1 = Headers.IndexOf(' ');
-            Status = s1 > 0 ? int.Parse(Headers.Substring(s1 + 1, 3)) : 0;
+            int firstSpace = Headers.IndexOf(' ');
+            Status = firstSpace > 0 ? int.Parse(Headers.Substring(firstSpace + 1, 3)) : 0;
             Body = new byte[split >= 0 ? raw.Length - split - 4 : 0];
             Array.Copy(raw, raw.Length - Body.Length, Body, 0, Body.Length);
         }
